@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Android.App;
+using Android.Content;
+using Android.Runtime;
+using Android.Views;
+using Android.Widget;
+using Android.OS;
+using Java.Lang;
+using Android.Support.V7.Widget;
+using Squareup.Picasso;
+using Common.ViewModel;
+using Common.Models;
+using GalaSoft.MvvmLight;
+using System.Collections.Specialized;
+using System.ComponentModel;
+using Android.Util;
+using Java.IO;
+using Java.Net;
+
+namespace GalleNix.Droid
+{
+	/// <summary>
+	/// Adapter over the view model's ChatItems, with four row layouts chosen by direction and item
+	/// type.
+	/// </summary>
+	public class MessagesCustomAdapter : RecyclerView.Adapter
+	{
+		public class MessagesViewHolder : RecyclerView.ViewHolder
+		{
+			TextView messageTextView;
+			TextView timestampTextView;
+			ImageView imageView;
+
+			/// <summary>
+			/// Counts holder constructions across all instances, for the debug log only.
+			/// </summary>
+			static int ccc;
+			public TextView MessageTextView
+			{
+				get { return messageTextView; }
+			}
+			public TextView TimestampTextView
+			{
+				get { return timestampTextView; }
+			}
+			public ImageView ImageView
+			{
+				get { return imageView; }
+			}
+
+			public void SomethingChangedInMessage(object sender, PropertyChangedEventArgs e)
+			{
+
+
+				ChatListItem message = sender as ChatListItem;
+
+				if (e.PropertyName == "Timestamp")
+				{
+					TimestampTextView.SetText(message.Timestamp, TextView.BufferType.Normal);
+				}
+			}
+
+			/// <summary>
+			/// Taps on the picture or text both go through ClickListener; either view may be
+			/// missing from a layout.
+			/// </summary>
+			public MessagesViewHolder(View v, Action ClickListener)
+				: base(v)
+			{
+				messageTextView = (TextView)v.FindViewById(Resource.Id.messageTextView);
+				timestampTextView = (TextView)v.FindViewById(Resource.Id.timestamp);
+				imageView = (ImageView)v.FindViewById(Resource.Id.img_message);
+				if (imageView != null)
+				{
+					imageView.Click += (sender, e) => ClickListener();
+				}
+				if (messageTextView != null)
+				{
+					messageTextView.Click += (sender, e) => ClickListener();
+				}
+				Log.Debug("VH!!!", "ctor" + ccc++);
+
+			}
+
+		}
+		const int RECEIVED_TEXT = 0;
+		const int RECEIVED_IMAGE = 1;
+		const int SENT_TEXT = 2;
+		const int SENT_IMAGE = 3;
+		public ChatViewModel Vm
+		{
+			get
+			{
+				return App.Locator.Chat;
+			}
+		}
+		Context context;
+		bool _fullscreenMode;
+		public MessagesCustomAdapter(Context context, bool fullscreen = false)
+		{
+			Vm.ChatItemsCollectionChanged += ChatItemsCollectionChanged;
+
+			this.context = context;
+			this._fullscreenMode = fullscreen;
+		}
+
+		/// <summary>
+		/// Any item that is not a text message gets an image row type.
+		/// </summary>
+		public override int GetItemViewType(int position)
+		{
+			if (Vm.ChatItems[position].ChatItemType == ChatItemType.TextMessage)
+			{
+				if ((Vm.ChatItems[position]).CreatedByMe)
+				{
+					return SENT_TEXT;
+				}
+				return RECEIVED_TEXT;
+			}
+
+			if ((Vm.ChatItems[position]).CreatedByMe)
+			{
+				return SENT_IMAGE;
+			}
+			return RECEIVED_IMAGE;
+		}
+		Squareup.Picasso.Picasso p;
+
+		public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup parent,
+												 int viewType)
+		{
+			View v = new View(parent.Context);
+			switch (viewType)
+			{
+				case RECEIVED_TEXT:
+					v = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.message_text, parent, false);
+					break;
+				case RECEIVED_IMAGE:
+					v = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.message_image, parent, false);
+					break;
+				case SENT_TEXT:
+					v = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.message_text_me, parent, false);
+					break;
+				case SENT_IMAGE:
+					v = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.message_image_me, parent, false);
+					break;
+			}
+			return new MessagesViewHolder(v, OnClick);
+		}
+
+		int gcCounter = 0;
+		/// <summary>
+		/// Toggles between the normal chat and the full-screen view.
+		/// </summary>
+		void OnClick()
+		{
+			if (_fullscreenMode == false)
+			{
+				context.StartActivity(typeof(Fullscreen));
+			}
+			else
+			{
+				context.StartActivity(typeof(ChatActivity));
+			}
+		}
+		public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
+		{
+			Log.Debug("BIND IT", "binded");
+			var mkesFromViewHolder = holder as MessagesViewHolder;
+
+			if (mkesFromViewHolder.MessageTextView != null)
+			{
+				mkesFromViewHolder.MessageTextView.Text = Vm.ChatItems[position].Message;
+				if (_fullscreenMode)
+				{
+					mkesFromViewHolder.MessageTextView.SetTextAppearance(context, Android.Resource.Style.TextAppearanceLarge);
+					mkesFromViewHolder.MessageTextView.SetTextColor(context.Resources.GetColor(Resource.Color.whiteTransparent));
+				}
+			}
+			mkesFromViewHolder.TimestampTextView.Text = Vm.ChatItems[position].Timestamp;
+
+			if ((Vm.ChatItems[position]).ChatItemType == ChatItemType.Image)
+			{
+				LinearLayout.LayoutParams lp = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.WrapContent, LinearLayout.LayoutParams.WrapContent);
+				lp.Gravity = GravityFlags.Left;
+				mkesFromViewHolder.TimestampTextView.LayoutParameters = lp;
+			}
+			else if ((Vm.ChatItems[position]).ChatItemType == ChatItemType.TextMessage)
+			{
+				RelativeLayout.LayoutParams lp = new RelativeLayout.LayoutParams(LinearLayout.LayoutParams.WrapContent, LinearLayout.LayoutParams.WrapContent);
+				lp.AddRule(LayoutRules.AlignLeft);
+				if ((Vm.ChatItems[position]).CreatedByMe)
+				{
+					lp.AddRule(LayoutRules.AlignParentBottom);
+				}
+				mkesFromViewHolder.TimestampTextView.LayoutParameters = lp;
+
+			}
+			else
+			{
+				LinearLayout.LayoutParams lp = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.WrapContent, LinearLayout.LayoutParams.WrapContent);
+				lp.Gravity = GravityFlags.CenterHorizontal;
+				mkesFromViewHolder.TimestampTextView.LayoutParameters = lp;
+			}
+
+			// This handler is added on every bind and never removed, so a recycled holder can keep
+			// receiving timestamp changes from earlier items.
+			Vm.ChatItems[position].PropertyChanged += mkesFromViewHolder.SomethingChangedInMessage;
+			if (mkesFromViewHolder.ImageView != null)
+			{
+				gcCounter++;
+				// Forces a garbage collection once every 31 image binds.
+				if (gcCounter > 30)
+				{
+					gcCounter = 0;
+					GC.Collect();
+				}
+
+				// Target width is half the screen height, capped at 400 px; e.g. a 1920 px tall
+				// screen gives 960, so 400. A height of 0 keeps the aspect ratio.
+				var displayHeight = context.Resources.DisplayMetrics.HeightPixels / 2;
+				displayHeight = System.Math.Min(displayHeight, 400);
+
+				// The "file:" prefix makes ImagePath load as a local file URI.
+				Picasso.With(context)
+				   .Load("file:" + Vm.ChatItems[position].ImagePath)
+				   .Resize(displayHeight, 0)
+				   .Error(2130837632)
+				   .Into(mkesFromViewHolder.ImageView);
+			}
+		}
+
+		// You must override GetItemCount.
+		// It is called by other RecyclerView methods to
+		// determine how many data items are available.
+		public override int ItemCount
+		{
+			get { return Vm.ChatItems.Count; }
+		}
+		private void ChatItemsCollectionChanged(NotifyCollectionChangedEventArgs e)
+		{
+			if (e.Action == NotifyCollectionChangedAction.Add)
+				NotifyItemRangeInserted(e.NewStartingIndex, e.NewItems.Count);
+			else if (e.Action == NotifyCollectionChangedAction.Remove)
+				NotifyItemRemoved(e.OldStartingIndex);
+			else
+				NotifyDataSetChanged();
+		}
+	}
+}

@@ -1,0 +1,18 @@
+using Common.Services.Interfaces;
+using Microsoft.Practices.ServiceLocation;
+
+namespace GalleNix.Droid.Services
+{
+    public class DatabaseRoot : IDatabaseRoot
+    {
+        string IDatabaseRoot.DatabaseRoot
+        {
+            get
+            {
+                // App-private internal files folder.
+                return Android.App.Application.Context.FilesDir.Path;
+            }
+        }
+
+    }
+}
