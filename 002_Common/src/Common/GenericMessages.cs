@@ -11,7 +11,11 @@ namespace Common
         MailAlreadyTaken = 3,
         UnknownError = 4,
         EmailSendingFailed = 5,
-        UserNotFound = 6
+        UserNotFound = 6,
+        ConnectionError = 7,
+        Server = 8,
+        SecurityCodeExpired = 9,
+        WrongVerificationCode = 10
     }
 
     /// <summary>

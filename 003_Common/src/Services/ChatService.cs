@@ -2,7 +2,7 @@ using Common.Helper;
 using Common.Models;
 using Common.Services;
 using Common.Services.Interfaces;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using PCLStorage;
 using System;
 using System.Collections.Concurrent;
@@ -719,7 +719,7 @@ namespace Common.Services
         {
             if (CommunicationFailed != null)
             {
-                CommunicationFailed(CommunicationError.Authentication);
+                CommunicationFailed(CommunicationError.AuthenticationFailed);
             }
 
             // Listeners are told about the failure before the send and profile loops are
@@ -783,7 +783,7 @@ namespace Common.Services
                             if (messages.Success == false && CommunicationFailed != null)
                             {
                                 CommunicationFailed(messages.Error);
-                                if (messages.Error == CommunicationError.Authentication  || messages.Error == CommunicationError.Server)
+                                if (messages.Error == CommunicationError.AuthenticationFailed  || messages.Error == CommunicationError.Server)
                                 {
                                     StopService();
                                 }
@@ -1061,7 +1061,7 @@ namespace Common.Services
                 {
                     // Only an authentication error stops the service and hub. Other errors wait
                     // for the next flagged refresh.
-                    if (response.Error == CommunicationError.Authentication)
+                    if (response.Error == CommunicationError.AuthenticationFailed)
                     {
                         if (CommunicationFailed != null)
                         {

@@ -4,11 +4,10 @@ using System.Collections.Specialized;
 using System.Linq;
 using System.Threading.Tasks;
 using Common.Models;
-using Common.Services.Implementation;
 using Common.Services.Interfaces;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Views;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Common.ViewModel
 {

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using Common.Models;
 using Common.Services.Interfaces;
 using GalaSoft.MvvmLight;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using IFileService = Common.Services.Interfaces.IFileService;
 
 namespace Common.ViewModel

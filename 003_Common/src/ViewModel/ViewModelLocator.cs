@@ -2,7 +2,7 @@ using System.Net.Http;
 using Common.Services;
 using Common.Services.Interfaces;
 using GalaSoft.MvvmLight.Ioc;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace Common.ViewModel
 {
@@ -104,7 +104,7 @@ namespace Common.ViewModel
             // The provider must be set before ServiceLocator.Current is read, or Current has no
             // provider to return.
             ServiceLocator.SetLocatorProvider(() =>
-                SimpleIoc.Default);
+                new SimpleIocServiceLocator());
             locator = ServiceLocator.Current;
 
             // Services

@@ -1,0 +1,7 @@
+namespace Common.Model
+{
+    public class NotificationRegistration
+    {
+        public string RegistrationId { get; set; }
+    }
+}

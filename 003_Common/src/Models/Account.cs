@@ -1,0 +1,10 @@
+namespace Common.Models
+{
+    public class Account
+    {
+        /// <summary>
+        /// Null when no one is signed in.
+        /// </summary>
+        public string Username { get; set; }
+    }
+}

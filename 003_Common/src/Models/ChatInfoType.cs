@@ -1,0 +1,8 @@
+namespace Common.Models
+{
+    public enum ChatInfoType
+    {
+        Image_Queue = (int)MessageType.Picture,
+        Smiley = (int)MessageType.GIF
+    }
+}

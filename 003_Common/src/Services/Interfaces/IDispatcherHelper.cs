@@ -1,0 +1,9 @@
+using System;
+
+namespace Common.Services.Interfaces
+{
+    public interface IDispatcherHelper
+    {
+        void CheckBeginInvokeOnUI(Action action);
+    }
+}
