@@ -9,11 +9,10 @@ using Android.Widget;
 using Android.Views;
 using GalleNix.Droid.Helpers;
 
-using GalleNix.UI;
 using Common.ViewModel;
 using Flurry.Analytics;
 using Android.Content;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Common.Services.Interfaces;
 using Android.Net;
 

@@ -10,7 +10,7 @@ namespace GalleNix.Droid
 	using Common.Services.Interfaces;
 	using Common.ViewModel;
 	using GalaSoft.MvvmLight.Views;
-	using Microsoft.Practices.ServiceLocation;
+	using CommonServiceLocator;
 	using Squareup.Picasso;
 	using Java.IO;
 

@@ -17,7 +17,7 @@ using Common.ViewModel;
 using GalaSoft.MvvmLight.Helpers;
 using GalaSoft.MvvmLight.Views;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Common.Services.Interfaces;
 
 using GalleNix.Droid.Helpers;

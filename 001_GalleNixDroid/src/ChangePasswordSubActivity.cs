@@ -16,7 +16,7 @@ namespace GalleNix.Droid
 	using com.rengwuxian.materialedittext;
 	using GalaSoft.MvvmLight.Helpers;
 	using GalaSoft.MvvmLight.Views;
-	using Microsoft.Practices.ServiceLocation;
+	using CommonServiceLocator;
 	using AppCompatActivity = Android.Support.V7.App.AppCompatActivity;
 
 	/// <summary>
@@ -68,8 +68,8 @@ namespace GalleNix.Droid
 			_passwordField = FindViewById<MaterialEditText>(Resource.Id.password_edittext);
 			_confirmPasswordField = FindViewById<MaterialEditText>(Resource.Id.confirm_password_edittext);
 
-			_accountService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IAccountService>();
-			_resources = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IResources>();
+			_accountService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IAccountService>();
+			_resources = CommonServiceLocator.ServiceLocator.Current.GetInstance<IResources>();
 
 			// Two bindings on the same property: one switches the bar between indeterminate and
 			// not, the other shows or hides it.

@@ -22,13 +22,12 @@ using PCLStorage;
 using Android.Text;
 using Android.Support.V7.Widget;
 
-using Common.Services.Impementations;
 using Common.ViewModel;
 using Common.Services.Interfaces;
 
 using Common;
 using Common.Models;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Flurry.Analytics;
 using Xamarin.InAppBilling;
 using Android.Views;
@@ -373,7 +372,7 @@ namespace GalleNix.Droid
 
         private async void Vm_CommunicationFailed(CommunicationError error)
         {
-            if (error == CommunicationError.UnAuthorized)
+            if (error == CommunicationError.AuthenticationFailed)
             {
                 var networkInfo = ((ConnectivityManager)GetSystemService(Android.Content.Context.ConnectivityService)).ActiveNetworkInfo;
                 if (networkInfo != null && networkInfo.IsConnected)

@@ -12,14 +12,13 @@ using Android.Views;
 using Android.Views.InputMethods;
 using Android.Widget;
 using Common;
-using Common.Messaging;
 using Common.Models;
 using Common.Services.Interfaces;
 using Common.ViewModel;
 using Flurry.Analytics;
 using GalaSoft.MvvmLight.Helpers;
 using Java.Net;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Xamarin.InAppBilling;
 using Xamarin.InAppBilling.Utilities;
 
@@ -109,7 +108,7 @@ namespace GalleNix.Droid
 
         private void backToStartButton_Click(object sender, EventArgs e)
         {
-            Activity.FindViewById<RecyclerView>(Resource.Id.contactDetailRecycler).SmoothScrollToPosition(0);
+            Activity.FindViewById<RecyclerView>(Resource.Id.CDRecyclerView).SmoothScrollToPosition(0);
         }
 
         private void buyButtonClick(object sender, EventArgs e)
@@ -208,7 +207,7 @@ namespace GalleNix.Droid
 
             // Position 0 is where the list shows its newest or starting item, so the user sees the
             // result.
-            Activity.FindViewById<RecyclerView>(Resource.Id.contactDetailRecycler).SmoothScrollToPosition(0);
+            Activity.FindViewById<RecyclerView>(Resource.Id.CDRecyclerView).SmoothScrollToPosition(0);
         }
 
 
@@ -233,7 +232,7 @@ namespace GalleNix.Droid
 
             // Replaces this fragment in the shared frame with the activity's smileys fragment; no
             // back stack entry is added.
-            transaction.Replace(Resource.Id.chatFrameLayout, ((ChatActivity)Activity).SmileysFrag);
+            transaction.Replace(Resource.Id.container_smileys, ((ChatActivity)Activity).SmileysFrag);
             transaction.Commit();
         }
 

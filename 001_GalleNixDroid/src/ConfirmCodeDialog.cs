@@ -16,7 +16,7 @@ using Common.ViewModel;
 
 using GalaSoft.MvvmLight.Helpers;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Common.Services.Interfaces;
 
 using GalleNix.Droid.Helpers;

@@ -14,7 +14,7 @@ using Android.Widget;
 using GalleNix.Droid.Helpers;
 using Common.Services.Interfaces;
 using Java.IO;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using PCLStorage;
 using Squareup.Picasso;
 using Uri = Android.Net.Uri;

@@ -6,7 +6,6 @@ using Java.Lang;
 
 using Common.Models;
 using Common.Services;
-using Common.Utils;
 using Common.ViewModel;
 
 using System.Collections.Generic;

@@ -8,7 +8,7 @@ using Android.Widget;
 using GalleNix.Droid.Helpers;
 using Common.Services.Interfaces;
 using com.rengwuxian.materialedittext;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Common.ViewModel;
 using GalaSoft.MvvmLight.Helpers;
 using Java.IO;

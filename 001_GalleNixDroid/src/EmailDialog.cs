@@ -14,7 +14,7 @@ namespace GalleNix.Droid
 	using Common.ViewModel;
 	using com.rengwuxian.materialedittext;
 	using Flurry.Analytics;
-	using Microsoft.Practices.ServiceLocation;
+	using CommonServiceLocator;
 
 	/// <summary>
 	/// Dialog for adding a contact by typing an email address; the address is lowercased before it
@@ -33,8 +33,8 @@ namespace GalleNix.Droid
 										   Bundle savedInstanceState)
 		{
 			var view = inflater.Inflate(Resource.Layout.add_contact, container, false);
-			_accountService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IAccountService>();
-			_resources = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IResources>();
+			_accountService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IAccountService>();
+			_resources = CommonServiceLocator.ServiceLocator.Current.GetInstance<IResources>();
 
 			Dialog.SetTitle("Add an Email Friend");
 			Dialog.Window.SetSoftInputMode(Android.Views.SoftInput.StateVisible);

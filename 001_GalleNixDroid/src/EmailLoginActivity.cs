@@ -21,7 +21,7 @@ using Common.ViewModel;
 
 using GalaSoft.MvvmLight.Helpers;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 
 
@@ -104,7 +104,7 @@ namespace GalleNix.Droid
             // busy flag.
             if (!_accountService.IsValidEmail(_emailField.Text))
             {
-                await Dialog.ShowError(_resources.GetString("ProvideValidEmail"), _resources.GetString("InvalidEmailTitle"), "Ok");
+                await Dialog.ShowError(_resources.GetString("ProvideValidEmail"), _resources.GetString("InvalidEmailTitle"), "Ok", null);
                 return;
             }
             var email = _emailField.Text.ToLower();
@@ -129,7 +129,7 @@ namespace GalleNix.Droid
             {
                 // An e-mail sending failure gets its own retry message; every other failure falls
                 // through to the generic credentials message.
-                if (result.Error == CommunicationError.EmailSenderFailed)
+                if (result.Error == CommunicationError.EmailSendingFailed)
                 {
                     await Dialog.ShowMessageBox(_resources.GetString("PleaseTryAgain"), _resources.GetString("EmailSendingFailedTitle"));
                     return;

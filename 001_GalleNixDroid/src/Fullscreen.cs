@@ -11,7 +11,7 @@ namespace GalleNix.Droid
 	using Common.Services.Interfaces;
 	using Common.ViewModel;
 	using Flurry.Analytics;
-	using Microsoft.Practices.ServiceLocation;
+	using CommonServiceLocator;
 	using System;
 	using System.Collections.Specialized;
 	using System.Linq;

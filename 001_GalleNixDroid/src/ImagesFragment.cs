@@ -18,7 +18,7 @@ using Android.Widget;
 using Common.Models;
 using Common.Services.Interfaces;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 using Squareup.Picasso;
 
@@ -38,7 +38,7 @@ namespace GalleNix.Droid
         private const string TAG = "ImageTag";
         private IImageProvider _imageProvider;
         private GestureDetectorCompat gestureDetector;
-        private ImagesMode mode = ImagesMode.Normal;
+        private ImagesMode mode = ImagesMode.Images;
 
         private RecyclerView rv;
         private PhotoAlbumAdapter mAdapter;
@@ -145,7 +145,7 @@ namespace GalleNix.Droid
             FullScreenButton.Click += FullScreenButton_Click;
             // The button names the other mode: the gallery view offers the store, the smiley view
             // offers the user's own items.
-            switchButton.Text = mode == ImagesMode.Normal? Resources.GetString(Resource.String.store) :  Resources.GetString(Resource.String.my_stuff);
+            switchButton.Text = mode == ImagesMode.Images? Resources.GetString(Resource.String.store) :  Resources.GetString(Resource.String.my_stuff);
             switchButton.Click += switchButton_Click;
             rv.HasFixedSize = true;
             // Reverse layout puts item 0, the newest photo, at the right-hand end of the strip.
@@ -156,7 +156,7 @@ namespace GalleNix.Droid
             gestureDetector = new GestureDetectorCompat(rv.Context, gestureDetectorListener);
 
             rv.SetLayoutManager(layoutManager);
-            if (mode == ImagesMode.Normal)
+            if (mode == ImagesMode.Images)
             {
                 mAdapter = new PhotoAlbumAdapter(null, Activity);
                 // Gallery photos arrive later through OnLoadFinished; until then the adapter has
@@ -213,20 +213,20 @@ namespace GalleNix.Droid
            // position 0 again.
            rv.StopScroll();
            rv.ScrollToPosition(0);
-           Activity.FindViewById<RecyclerView>(Resource.Id.rv_Chat).StopScroll();
-           Activity.FindViewById<RecyclerView>(Resource.Id.rv_Chat).ScrollToPosition(0);
+           Activity.FindViewById<RecyclerView>(Resource.Id.CDRecyclerView).StopScroll();
+           Activity.FindViewById<RecyclerView>(Resource.Id.CDRecyclerView).ScrollToPosition(0);
         }
 
         private void switchButton_Click(object sender, System.EventArgs e)
         {
             FragmentTransaction transaction = FragmentManager.BeginTransaction();
-            if (mode == ImagesMode.Normal)
+            if (mode == ImagesMode.Images)
             {
-                transaction.Replace(Resource.Id.ly_content, ((ChatActivity)Activity).ChatFrag);
+                transaction.Replace(Resource.Id.container_smileys, ((ChatActivity)Activity).ChatFrag);
             }
             else
             {
-                transaction.Replace(Resource.Id.ly_content, ((ChatActivity)Activity).ImagesFrag);
+                transaction.Replace(Resource.Id.container_smileys, ((ChatActivity)Activity).ImagesFrag);
             }
             transaction.Commit();
         }

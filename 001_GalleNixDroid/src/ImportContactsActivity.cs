@@ -14,7 +14,7 @@ using GalleNix.Droid.Helpers;
 using Common.Services.Interfaces;
 using Common.ViewModel;
 
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace GalleNix.Droid
 {

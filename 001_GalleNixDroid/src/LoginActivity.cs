@@ -8,7 +8,7 @@ using Android.Widget;
 using com.rengwuxian.materialedittext;
 using GalaSoft.MvvmLight.Helpers;
 using Java.Interop;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using Android.Content.PM;
 using GalleNix.Droid.Helpers;
 using Common.ViewModel;

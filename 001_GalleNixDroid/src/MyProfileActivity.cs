@@ -7,7 +7,7 @@ using Android.Graphics;
 using com.rengwuxian.materialedittext;
 using Android.Support.V7.App;
 using Android.Runtime;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using System.IO;
 using Android.Content;
 using Android.Content.PM;

@@ -11,7 +11,6 @@ using GalaSoft.MvvmLight.Helpers;
 using GalaSoft.MvvmLight;
 using GalleNix.Droid.Helpers;
 using Java.Util;
-using Chat.Helpers;
 using Android.Media;
 using Android.Text;
 using Android.Support.V7.App;
@@ -102,10 +101,10 @@ namespace GalleNix.Droid
 			});
 
 
-			_accountService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IAccountService>();
-			_profileService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IProfileService>();
-			_resources = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IResources>();
-			_storageService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IStorageService>();
+			_accountService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IAccountService>();
+			_profileService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IProfileService>();
+			_resources = CommonServiceLocator.ServiceLocator.Current.GetInstance<IResources>();
+			_storageService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IStorageService>();
 
 
 
@@ -319,12 +318,12 @@ namespace GalleNix.Droid
 							{
 								switch (response.Error)
 								{
-									case Common.CommunicationError.EmailAlreadyUsed:
+									case Common.CommunicationError.MailAlreadyTaken:
 										// A used email is shown inline on the field rather than in
 										// a dialog.
 										_emailField.Error = _resources.GetString ("EmailAlreadyInUse");
 										break;
-									case Common.CommunicationError.EmailSendError:
+									case Common.CommunicationError.EmailSendingFailed:
 										await Dialog.ShowMessageBox(_resources.GetString("PleaseTryAgain"), _resources.GetString("EmailSendingFailedTitle"));
 										break;
 									default:

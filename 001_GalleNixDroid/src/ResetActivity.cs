@@ -8,7 +8,6 @@ using Android.OS;
 using com.rengwuxian.materialedittext;
 using GalaSoft.MvvmLight.Helpers;
 using GalleNix.Droid.Helpers;
-using Chat.Helpers;
 using Android.Support.V7.App;
 using Android.Support.V7.Widget;
 using Android.Content.PM;
@@ -94,9 +93,9 @@ namespace GalleNix.Droid
 				Flurry.Analytics.FlurryAgent.LogEvent("PRIVACY");
 			};
 
-			_accountService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IAccountService>();
-			_resources = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IResources>();
-			_storageService = Microsoft.Practices.ServiceLocation.ServiceLocator.Current.GetInstance<IStorageService>();
+			_accountService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IAccountService>();
+			_resources = CommonServiceLocator.ServiceLocator.Current.GetInstance<IResources>();
+			_storageService = CommonServiceLocator.ServiceLocator.Current.GetInstance<IStorageService>();
 			// Create your application here
 			var toolbar = FindViewById<Android.Support.V7.Widget.Toolbar> (Resource.Id.toolbar);
 			SetSupportActionBar (toolbar);
@@ -181,7 +180,7 @@ namespace GalleNix.Droid
 							{
 								// Only InvalidEmail gets its own message; every other failure
 								// shows the generic credentials message.
-								if (response.Error == Common.CommunicationError.InvalidEmail)
+								if (response.Error == Common.CommunicationError.UserNotFound)
 									await Dialog.ShowError(_resources.GetString("CheckEmailOrRegister"),
 										 _resources.GetString("EmailNotFoundTitle"), "Ok", null);
 								else

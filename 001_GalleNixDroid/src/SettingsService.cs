@@ -11,6 +11,7 @@ namespace GalleNix.Droid
 	{
 		private const string SavePictureSettingString = "savepictures";
 		private const string RevolverSettingString = "revolve";
+		private const string ColorIndexSettingString = "colorindex";
 
 		private readonly IStorageService _storageService;
 
@@ -40,6 +41,16 @@ namespace GalleNix.Droid
 		public void SetPictureSavingSetting(bool newvalue)
 		{
 			_storageService.Set(SavePictureSettingString, newvalue.ToString());
+		}
+
+		public string GetColorIndexSetting()
+		{
+			return _storageService.Get(ColorIndexSettingString);
+		}
+
+		public void SetColorIndexSetting(string newvalue)
+		{
+			_storageService.Set(ColorIndexSettingString, newvalue);
 		}
 	}
 }

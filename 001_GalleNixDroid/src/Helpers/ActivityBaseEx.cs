@@ -1,5 +1,5 @@
 using GalaSoft.MvvmLight.Views;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 
 namespace GalleNix.Droid.Helpers

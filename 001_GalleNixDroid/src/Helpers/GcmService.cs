@@ -9,7 +9,7 @@ using Android.Support.V4.App;
 using Android.Util;
 using Common.Services.Interfaces;
 using Gcm.Client;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 using GalleNix.Droid.Services;
 namespace GalleNix.Droid.Helpers
 {

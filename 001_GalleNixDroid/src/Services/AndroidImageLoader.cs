@@ -16,6 +16,7 @@ using Android.OS;
 using Java.Lang;
 using Android.Database;
 using Java.Util;
+using Path = System.IO.Path;
 
 namespace GalleNix.Droid.Services
 {

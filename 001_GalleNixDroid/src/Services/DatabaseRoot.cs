@@ -1,5 +1,5 @@
 using Common.Services.Interfaces;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace GalleNix.Droid.Services
 {

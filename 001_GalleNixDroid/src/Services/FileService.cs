@@ -3,6 +3,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Common.Services.Interfaces;
 using PCLStorage;
+using FileAccess = PCLStorage.FileAccess;
 using System.Collections.Generic;
 
 namespace GalleNix.Droid.Services

@@ -1,7 +1,7 @@
 using System;
 using Common.Models;
 using Common.Services.Interfaces;
-using Microsoft.Practices.ServiceLocation;
+using CommonServiceLocator;
 
 namespace GalleNix.Droid.Services
 {
