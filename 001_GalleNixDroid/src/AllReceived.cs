@@ -75,9 +75,6 @@ namespace GalleNix.Droid
             // The adapter reads clean mode only here; isCleanMode is always false at this point,
             // since it is restored later, in OnRestoreInstanceState.
             adapter = new MessagesAllReceivedAdapter(this, isCleanMode);
-            // Unsubscribed in OnPause but not resubscribed in OnResume, so long-press delete stops
-            // firing after the first pause.
-            adapter.ItemLongClicked += MessageLongClicked;
             allReceivedRecyclerView.SetAdapter(adapter);
 
             emptyView = FindViewById<TextView>(Resource.Id.empty_view_all_received);
@@ -101,6 +98,7 @@ namespace GalleNix.Droid
             // Subscribed on every resume and removed in OnPause, so each resume and pause pair
             // keeps exactly one handler attached.
             Vm.NewChatItemArrived += NewChatItemReceivedAsync;
+            adapter.ItemLongClicked += MessageLongClicked;
             Vm.ChatItemsReceivedCollectionChanged += Vm_ChatItemsReceivedCollectionChanged;
 
 

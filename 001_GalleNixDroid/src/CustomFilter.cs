@@ -50,7 +50,7 @@ namespace GalleNix.Droid
 
             foreach (var cont in Vm.Contacts)
             {
-                if (cont.Name.ToLower().Contains(searchStr))
+                if ((cont.Name ?? string.Empty).ToLower().Contains(searchStr))
                     filtered.Add(cont);
             }
 

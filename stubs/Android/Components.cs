@@ -34,8 +34,9 @@ namespace Squareup.Picasso
         public RequestCreator Error(int errorResId) { error = errorResId; return this; }
         public void Into(ImageView target)
         {
-            var res = resource != 0 ? resource : path != null && File.Exists(path) ? 0 : error != 0 ? error : placeholder;
-            target.SetImageDrawable(res != 0 ? AppRes.Drawable(res) : path != null && File.Exists(path) ? new BitmapDrawable(path) : null);
+            var decodes = path != null && File.Exists(path) && new FileInfo(path).Length > 0; // an empty file decodes to nothing: the error image
+            var res = resource != 0 ? resource : decodes ? 0 : error != 0 ? error : placeholder;
+            target.SetImageDrawable(res != 0 ? AppRes.Drawable(res) : decodes ? new BitmapDrawable(path) : null);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace Android.Views
         internal void RaiseFocus(bool has) => FocusChange?.Invoke(this, new FocusChangeEventArgs(has));
         public void SetTag(int key, Java.Lang.Object tag) => tags[key] = tag;
         public void SetPadding(int left, int top, int right, int bottom) { }
-        public void SetBackgroundColor(Color color) { }
+        public void SetBackgroundColor(Color color) => Background = new ColorDrawable(color);
         [Obsolete("deprecated")] public virtual void SetBackgroundDrawable(Drawable d) => Background = d;
         public bool StartDrag(ClipData data, DragShadowBuilder shadowBuilder, Java.Lang.Object myLocalState, int flags) { Phone.Current.Dragging = data; return true; }
         public void Measure(int widthMeasureSpec, int heightMeasureSpec) => OnMeasure(widthMeasureSpec, heightMeasureSpec);

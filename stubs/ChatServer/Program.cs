@@ -212,6 +212,7 @@ namespace ChatServer
         readonly Dictionary<string, (string User, DateTime Expires)> _accessTokens = new Dictionary<string, (string, DateTime)>();
         readonly Dictionary<string, string> _refreshTokens = new Dictionary<string, string>();
         readonly List<ReceivedChatItemModel> _messages = new List<ReceivedChatItemModel>();
+        readonly Dictionary<string, ReceivedChatItemModel> _sentByClientGuid = new Dictionary<string, ReceivedChatItemModel>();
         readonly Dictionary<string, (string User, DeviceRegistration Registration)> _registrations = new Dictionary<string, (string, DeviceRegistration)>();
         readonly Dictionary<string, Connection> _connections = new Dictionary<string, Connection>();
         readonly Random _random = new Random();
@@ -344,11 +345,15 @@ namespace ChatServer
             {
                 var to = Norm(m.ReceiverEmail);
                 if (!to.Contains('@')) return Error(CommunicationError.UserNotFound);
+                // A resent item (same sender, same client Guid) is answered as the first time, not stored twice.
+                if (m.Guid != null && _sentByClientGuid.TryGetValue(user + " " + m.Guid, out var first))
+                    return new CommunicationMessage<string> { Success = true, Item = first.Guid, StatusMessage = first.ServerTimestamp.ToString() };
                 var item = new ReceivedChatItemModel
                 {
                     Guid = Guid.NewGuid().ToString(), SenderEmail = user, ReceiverMail = to, ItemType = m.ItemType,
                     Message = m.Message, Thumbnail = m.Thumbnail, ServerTimestamp = Stamp()
                 };
+                if (m.Guid != null) _sentByClientGuid[user + " " + m.Guid] = item;
                 // A receiver who blocked the sender gets nothing; the sender is not told.
                 if (!(_accounts.TryGetValue(to, out var receiver) && receiver.Blocked.Contains(user)))
                 {

@@ -106,21 +106,22 @@ namespace Device
                 case "start":
                     if (!Host.AppAssembly.GetTypes().Any(t => typeof(Android.App.Activity).IsAssignableFrom(t) && (t.Name == p.FirstOrDefault() || t.FullName == p.FirstOrDefault()))) return "no activity " + arg;
                     Host.Start(p[0], Pairs(p.Length > 1 ? p[1] : "")); return null;
-                default: return "unknown command; commands: show, tap ID[:N], longtap ID[:N], type ID TEXT, check ID, menu ITEM, back, answer BUTTON, drag ID:N ONTO-ID, pick contact NAME | pick image FILE, push KEY=VALUE..., notification N, network on|off, start ACTIVITY [KEY=VALUE...], wait MS, quit";
+                default: return "unknown command; commands: show, tap ID[:N] | \"TEXT\"[:N], longtap ID[:N], type ID TEXT, check ID, menu ITEM, back, answer BUTTON, drag ID:N ONTO-ID, pick contact NAME | pick image FILE, push KEY=VALUE..., notification N, network on|off, start ACTIVITY [KEY=VALUE...], wait MS, quit";
             }
         }
 
-        /// <summary>ID or ID:N = the N-th (1-based) shown view with that id on the topmost window (an open dialog, else the activity).</summary>
+        /// <summary>ID or ID:N (or "TEXT"[:N] for a view without id) = the N-th (1-based) shown view with that id on the topmost window (an open dialog, else the activity).</summary>
         View Find(string spec)
         {
             var i = spec.LastIndexOf(':');
             if (i > 0 && int.TryParse(spec.Substring(i + 1), out var n)) spec = spec.Substring(0, i); else n = 1;
-            var id = Host.IdOf(spec.TrimStart('#'));
+            var text = spec.StartsWith("\"") ? spec.Trim('"') : null;
+            var id = text == null ? Host.IdOf(spec.TrimStart('#')) : 0;
             return Host.Send(() =>
             {
                 var dialogs = Host.Dialogs;
                 var roots = dialogs.Count > 0 ? new[] { dialogs.Last().ContentView } : Host.Roots;
-                return roots.Where(r => r != null).SelectMany(Host.Walk).Where(v => id != 0 && v.Id == id && Host.IsShown(v)).ElementAtOrDefault(n - 1);
+                return roots.Where(r => r != null).SelectMany(Host.Walk).Where(v => (text != null ? v is Android.Widget.TextView t && t.Text == text : id != 0 && v.Id == id) && Host.IsShown(v)).ElementAtOrDefault(n - 1);
             });
         }
         string Act(string spec, Func<View, bool> act) => Find(spec) is View v ? (act(v) ? null : spec + " is disabled or does not respond") : "no view " + spec + " on the screen" + (Host.Dialogs.Count > 0 ? " (a dialog is on top)" : "");

@@ -53,7 +53,7 @@ namespace Device
             if (v is ViewGroup g) for (int i = 0; i < g.ChildCount; i++) Tree(s, host, g.GetChildAt(i), depth);
         }
 
-        /// <summary>Type, #id, "text" or (hint), error, [x] checked, &lt;picture&gt;, list size, disabled; null for a view without id or text (its children move up).</summary>
+        /// <summary>Type, #id, "text" or (hint), error, [x] checked, &lt;picture&gt;, bg:colour, list size, disabled; null for a view without id or text (its children move up).</summary>
         static string Line(Host host, View v)
         {
             var id = v.Id == Android.Resource.Id.Content ? null : host.NameOf(v.Id);
@@ -70,6 +70,7 @@ namespace Device
             }
             if (v is CompoundButton c) s.Append(c.Checked ? " [x]" : " [ ]");
             if (v is ImageView iv && iv.Drawable is BitmapDrawable b && b.Source != null) s.Append(" <").Append(Path.GetFileName(b.Source)).Append('>');
+            if (v.Background is ColorDrawable cd && (int)cd.Color != 0) s.Append(" bg:").Append(cd.Color.ToString());
             if (v is RecyclerView r) s.Append(" (").Append(r.GetAdapter()?.ItemCount ?? 0).Append(" items)");
             if (!v.Enabled) s.Append(" disabled");
             return shown ? s.ToString() : null;

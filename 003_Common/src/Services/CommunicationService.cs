@@ -254,9 +254,15 @@ namespace Common.Services
             }
         }
 
+        /// <summary>
+        /// An unreachable server is a failed answer (ConnectionError), as the callers' fallbacks and re-queues expect.
+        /// </summary>
         private async Task<T> CallAsync<T>(HttpMethod method, string path, Func<HttpContent> content, CancellationToken ct = default(CancellationToken)) where T : CommunicationMessageBase, new()
         {
-            using (var response = await SendAsync(method, path, content, ct))
+            HttpResponseMessage sent;
+            try { sent = await SendAsync(method, path, content, ct); }
+            catch (HttpRequestException e) { return new T { Error = CommunicationError.ConnectionError, StatusMessage = e.Message }; }
+            using (var response = sent)
             {
                 if (response.IsSuccessStatusCode) return JsonConvert.DeserializeObject<T>(await response.Content.ReadAsStringAsync());
                 return new T { Error = response.StatusCode == HttpStatusCode.Unauthorized ? CommunicationError.AuthenticationFailed : CommunicationError.Server, StatusMessage = response.ReasonPhrase };

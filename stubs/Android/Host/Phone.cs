@@ -175,7 +175,8 @@ namespace Android.Host
         {
             if (v == null || !v.Enabled || !IsShown(v)) return false;
             if (v is EditText) v.RequestFocus();
-            return v.PerformClick() || v is EditText;
+            for (var t = v; t != null; t = t.Parent as View) if (t.PerformClick() || t is EditText) return true; // as a touch: the first view up that takes it
+            return false;
         });
         public bool LongClick(View v) => Send(() => v != null && v.Enabled && IsShown(v) && v.PerformLongClick());
         public bool Check(View v) => Send(() => v is CompoundButton && v.Enabled && IsShown(v) && v.PerformClick());
