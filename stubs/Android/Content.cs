@@ -303,8 +303,6 @@ namespace Android.OS
         public string GetString(string key) => Map.TryGetValue(key, out var v) ? v as string : null;
         public int GetInt(string key, int defaultValue) => Map.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
         public bool GetBoolean(string key) => Map.TryGetValue(key, out var v) && v is bool b && b;
-        public string[] GetStringArray(string key) => Map.TryGetValue(key, out var v) ? v as string[] : null;
-        public IParcelable GetParcelable(string key) => Map.TryGetValue(key, out var v) ? v as IParcelable : null;
         public void PutBoolean(string key, bool value) => Map[key] = value;
         public void PutInt(string key, int value) => Map[key] = value;
         public void PutString(string key, string value) => Map[key] = value;

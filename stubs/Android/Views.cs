@@ -245,10 +245,9 @@ namespace Android.Views.InputMethods
     [Flags] public enum HideSoftInputFlags { None = 0, ImplicitOnly = 1 }
     public class InputMethodManager : Java.Lang.Object
     {
-        internal bool Shown;
         internal InputMethodManager() { }
-        public bool ShowSoftInput(View view, ShowFlags flags) { Shown = true; return true; }
-        public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags) { Shown = false; return true; }
+        public bool ShowSoftInput(View view, ShowFlags flags) => true;
+        public bool HideSoftInputFromWindow(IBinder windowToken, HideSoftInputFlags flags) => true;
     }
 }
 

@@ -155,7 +155,6 @@ namespace Android.Host
         public IReadOnlyList<Notification> Notifications => Send(() => notifications.Values.ToList());
         public IReadOnlyList<Intent> ExternalIntents { get { lock (external) return external.ToList(); } }
         public Intent PendingPick => pickIntent;
-        public bool KeyboardShown => ((InputMethodManager)services[Context.InputMethodService]).Shown;
         /// <summary>The screen's view roots, topmost first: the content of each open dialog, then the top activity's window.</summary>
         public IReadOnlyList<View> Roots => Send(() => Dialogs.Reverse().Select(d => d.ContentView).Where(v => v != null).Concat(Top == null ? new View[0] : new View[] { Top.Decor }).ToList());
         public static IEnumerable<View> Walk(View v)
@@ -265,7 +264,6 @@ namespace Android.Host
             get => network;
             set { network = value; Post(() => SendBroadcast(new Intent("android.net.conn.CONNECTIVITY_CHANGE"))); }
         }
-        public void ClearExternalIntents() { lock (external) external.Clear(); }
 
         // ---- activity task ----
         internal void StartActivity(Context from, Intent intent, int requestCode)
@@ -331,8 +329,6 @@ namespace Android.Host
         internal Java.Lang.Object SystemService(string name) => services.TryGetValue(name, out var s) ? s : null;
         internal Service Service(Type t) { lock (running) return running.TryGetValue(t, out var s) ? s : running[t] = (Service)Activator.CreateInstance(t, true); }
         internal void BindService(Intent service, IServiceConnection conn) => Post(() => conn.OnServiceConnected(new ComponentName(PackageName, service.Target.FullName), Service(service.Target).OnBind(service)));
-        /// <summary>Delivers the intent to the app's manifest receivers ([BroadcastReceiver] with a matching [IntentFilter] action), each a new instance.</summary>
-        public void Broadcast(Intent intent) => Send(() => SendBroadcast(intent));
         internal void SendBroadcast(Intent intent)
         {
             foreach (var t in AppTypes(AppAssembly).Where(t => typeof(BroadcastReceiver).IsAssignableFrom(t) && !t.IsAbstract))
