@@ -8,6 +8,6 @@ namespace ClientServerCommon
         /// <summary>
         /// Not a constant, so clients can point at another server at runtime.
         /// </summary>
-        public static string ServerAddress = "http://chat-server.example/";
+        public static string ServerAddress = "https://chat-server.example/";
     }
 }
