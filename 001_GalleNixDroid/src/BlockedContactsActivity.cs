@@ -22,6 +22,8 @@ namespace GalleNix.Droid
     {
         public BlockedContactViewModel Vm { get { return App.Locator.BlockedContacts; } }
 
+        private Binding progressBarBinding, progressBarVisibilityBinding;
+
         /// <summary>
         /// Declared async void so the list can load without blocking the UI thread; code after the
         /// await runs once LoadAsync completes, so the list view is not set up until then.
@@ -42,13 +44,13 @@ namespace GalleNix.Droid
             // Get our progress bar
             var _progressBar = FindViewById<ProgressBar>(Resource.Id.clientListLoader);
             // set progress bar to indeterminate
-            this.SetBinding(() => this.Vm.WorkingOnIt).WhenSourceChanges(() =>
+            progressBarBinding = this.SetBinding(() => this.Vm.WorkingOnIt).WhenSourceChanges(() =>
             {
                 _progressBar.Indeterminate = Vm.WorkingOnIt;
             });
             // Both bindings watch WorkingOnIt, so the spinner stays visible and animating only
             // while the view model reports work in progress.
-            this.SetBinding(() => this.Vm.WorkingOnIt).WhenSourceChanges(() =>
+            progressBarVisibilityBinding = this.SetBinding(() => this.Vm.WorkingOnIt).WhenSourceChanges(() =>
             {
                 _progressBar.Visibility = Vm.WorkingOnIt ? ViewStates.Visible : ViewStates.Gone;
             });

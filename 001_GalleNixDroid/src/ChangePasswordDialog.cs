@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 
 using Android.App;
 using Android.Content;
@@ -47,6 +48,7 @@ namespace GalleNix.Droid
         private com.rengwuxian.materialedittext.MaterialEditText _passwordField;
         private com.rengwuxian.materialedittext.MaterialEditText _confirmPasswordField;
         private Binding progressBarBinding;
+        private Binding progressBarVisibilityBinding;
         private ProgressBar _progressBar;
         private IMenuItem _saveMenu;
         private Android.Support.V7.Widget.Toolbar toolbar;
@@ -88,7 +90,7 @@ namespace GalleNix.Droid
                     _progressBar.Indeterminate = Vm.WorkingOnIt;
                 });
 
-            this.SetBinding(() => Vm.WorkingOnIt).WhenSourceChanges(() =>
+            progressBarVisibilityBinding = this.SetBinding(() => Vm.WorkingOnIt).WhenSourceChanges(() =>
                 {
                     _progressBar.Visibility = Vm.WorkingOnIt ? ViewStates.Visible : ViewStates.Gone;
                 });
@@ -110,10 +112,9 @@ namespace GalleNix.Droid
         public override void OnActivityCreated(Bundle savedInstanceState) 
         { 
             base.OnActivityCreated(savedInstanceState);
-            // Builds a separate dialog only to set a soft-input mode on it; unlike the code
-            // dialog, this one does not check for null.
-            Dialog dialog = base.OnCreateDialog(savedInstanceState);
-            dialog.Window.SetSoftInputMode(SoftInput.StateVisible);
+            // Sets the soft-input mode on the shown dialog; there is none when the fragment is
+            // embedded in the activity.
+            Dialog?.Window.SetSoftInputMode(SoftInput.StateVisible);
 
             _passwordField.RequestFocus();
             ((InputMethodManager)Activity.GetSystemService(Context.InputMethodService)).ShowSoftInput(_passwordField, ShowFlags.Implicit);
@@ -136,7 +137,7 @@ namespace GalleNix.Droid
             try {
                 // instantiate the CustomDialogListener so we can send events to the host
                 codeListener = (ICustomDialogListener)activity;
-            } catch (Java.Lang.ClassCastException) {
+            } catch (InvalidCastException) {
                 // the host activity doesn't implement the interface, throw exception
                 throw new Java.Lang.ClassCastException(activity.ToString() + " must implement ICustomDialogListener");
             }
@@ -171,8 +172,8 @@ namespace GalleNix.Droid
             {
                 if (_request_code == RESET_CODE)
                 {
-                    // This continuation has no scheduler, so it runs on a pool thread; the
-                    // listener and Dismiss are called off the UI thread.
+                    // The continuation runs on the UI thread, so the listener and Dismiss are
+                    // called there.
                     _accountService.ResetPasswordAsync(Vm.MyEmail, Vm.MyTempCode, _passwordField.Text).ContinueWith(t => 
                         {
                             if (t.Result.Success) 
@@ -189,7 +190,7 @@ namespace GalleNix.Droid
                                 Dismiss();
                             }
                             
-                        });
+                        }, TaskScheduler.FromCurrentSynchronizationContext());
                 }
                 else if (_request_code == SECURITY_CODE)
                 {
@@ -212,7 +213,7 @@ namespace GalleNix.Droid
                                 Dismiss();
                             }
 
-                        });
+                        }, TaskScheduler.FromCurrentSynchronizationContext());
                 }
             }
 
@@ -232,10 +233,10 @@ namespace GalleNix.Droid
         {
             if (SetErrors())
             {
-                _saveMenu.SetEnabled(false);
+                _saveMenu?.SetEnabled(false);
                 return;
             }
-            _saveMenu.SetEnabled(true);
+            _saveMenu?.SetEnabled(true);
         }
 
         public void AfterTextChanged(object sender, Android.Text.AfterTextChangedEventArgs e)

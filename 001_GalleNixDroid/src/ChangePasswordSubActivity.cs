@@ -1,5 +1,6 @@
 namespace GalleNix.Droid
 {
+	using System.Threading.Tasks;
 	using Android.App;
 	using Android.Content.PM;
 	using Android.Media;
@@ -35,6 +36,7 @@ namespace GalleNix.Droid
 		private MaterialEditText _passwordField;
 		private MaterialEditText _confirmPasswordField;
 		Binding progressBarBinding;
+		Binding progressBarVisibilityBinding;
 		private ProgressBar _progressBar;
 
 		private IMenuItem _saveMenu;
@@ -78,7 +80,7 @@ namespace GalleNix.Droid
 				_progressBar.Indeterminate = Vm.WorkingOnIt;
 			});
 
-			SetBinding(() => Vm.WorkingOnIt).WhenSourceChanges(() =>
+			progressBarVisibilityBinding = SetBinding(() => Vm.WorkingOnIt).WhenSourceChanges(() =>
 			{
 				_progressBar.Visibility = Vm.WorkingOnIt ? ViewStates.Visible : ViewStates.Gone;
 			});
@@ -105,8 +107,8 @@ namespace GalleNix.Droid
 		{
 			// The save item is assumed to be the first entry in the ChangePassword_Toolbar menu.
 			_saveMenu = menu.GetItem(0);
-			// CheckPasswordFields needs _saveMenu to be set; a text change before the menu is
-			// prepared would pass a null item to it.
+			// A text change before the menu is prepared finds _saveMenu still null; the state is
+			// set here then.
 			CheckPasswordFields();
 			return base.OnPrepareOptionsMenu(menu);
 		}
@@ -121,11 +123,11 @@ namespace GalleNix.Droid
 		{
 			if (SetErrors())
 			{
-				_saveMenu.SetEnabled(false);
+				_saveMenu?.SetEnabled(false);
 			}
 			else
 			{
-				_saveMenu.SetEnabled(true);
+				_saveMenu?.SetEnabled(true);
 			}
 		}
 
@@ -165,8 +167,8 @@ namespace GalleNix.Droid
 			if (item.ItemId == Resource.Id.save_menu &&
 					 _accountService.IsValidPassword(_passwordField.Text) && _passwordField.Text == _confirmPasswordField.Text)
 			{
-				// The continuation has no scheduler, so it may run on a thread-pool thread;
-				// t.Result throws if the task faulted.
+				// The continuation runs on the UI thread, as it reads the fields and shows a
+				// dialog; t.Result throws if the task faulted.
 				_accountService.ChangePasswordAsync(_passwordField.Text).ContinueWith(t =>
 				{
 					if (t.Result.Success)
@@ -183,12 +185,13 @@ namespace GalleNix.Droid
 					{
 
 						b.PutInt("Result", 6); // Result Problem
+						intent.PutExtras(b);
 						Dialog.ShowError(_resources.GetString(t.Result.Error.ToString()), _resources.GetString(t.Result.StatusMessage), "Ok", null);
 						SetResult(Android.App.Result.Ok, intent);
 						Finish();
 					}
 
-				});
+				}, TaskScheduler.FromCurrentSynchronizationContext());
 			}
 
 			return true;

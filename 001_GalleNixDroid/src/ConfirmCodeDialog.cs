@@ -43,6 +43,7 @@ namespace GalleNix.Droid
 
         private com.rengwuxian.materialedittext.MaterialEditText _codeField;
         private Binding progressBarBinding;
+        private Binding progressBarVisibilityBinding;
         private ProgressBar _progressBar;
         private IMenuItem _continueMenu;
         private Android.Support.V7.Widget.Toolbar toolbar;
@@ -97,7 +98,7 @@ namespace GalleNix.Droid
                     _progressBar.Indeterminate = Vm.WorkingOnIt;
                 });
 
-            this.SetBinding(() => Vm.WorkingOnIt).WhenSourceChanges(() =>
+            progressBarVisibilityBinding = this.SetBinding(() => Vm.WorkingOnIt).WhenSourceChanges(() =>
                 {
                     _progressBar.Visibility = Vm.WorkingOnIt ? ViewStates.Visible : ViewStates.Gone;
                 });
@@ -111,10 +112,9 @@ namespace GalleNix.Droid
         public override void OnActivityCreated(Bundle savedInstanceState) 
         { 
             base.OnActivityCreated(savedInstanceState);
-            // This builds a fresh dialog just to read back a non-null result; its window is not
-            // the shown one. When null, the fragment falls back to being embedded rather than
-            // shown as a dialog.
-            Dialog dialog = base.OnCreateDialog(savedInstanceState);
+            // The shown dialog gets the soft-input mode. Without one, the fragment is embedded
+            // rather than shown as a dialog.
+            Dialog dialog = Dialog;
             if (dialog != null)
                 dialog.Window.SetSoftInputMode(SoftInput.StateVisible);
             else
@@ -151,7 +151,7 @@ namespace GalleNix.Droid
             try {
                 // instantiate the CustomDialogListener so we can send events to the host
                 codeListener = (ICustomDialogListener)activity;
-            } catch (Java.Lang.ClassCastException) {
+            } catch (System.InvalidCastException) {
                 // the host activity doesn't implement the interface, throw exception
                 throw new Java.Lang.ClassCastException(activity.ToString() + " must implement ICustomDialogListener");
             }
@@ -243,16 +243,16 @@ namespace GalleNix.Droid
 
         /// <summary>
         /// Called from OnPrepareOptionsMenu and on every keystroke; a keystroke before the menu is
-        /// prepared would find _continueMenu still null.
+        /// prepared finds _continueMenu still null, and the state is set when it is prepared.
         /// </summary>
         private void CheckCodeField()
         {
             if (_codeField.Text.Length == 4)
             {
-                _continueMenu.SetEnabled(true);
+                _continueMenu?.SetEnabled(true);
                 return;
             }
-            _continueMenu.SetEnabled(false);
+            _continueMenu?.SetEnabled(false);
         }
        
     }

@@ -26,6 +26,7 @@ namespace GalleNix.Droid
         private IProfileService _profileService;
         private IResources _resources;
         private Binding progressBarBinding;
+        private Binding progressBarVisibilityBinding;
         private TextView _privacyText;
         private ProgressBar _progressBar;
         /// <summary>
@@ -68,7 +69,7 @@ namespace GalleNix.Droid
                                  });
 
 
-            this.SetBinding(() => this.Vm.WorkingOnIt).WhenSourceChanges(() =>
+            progressBarVisibilityBinding = this.SetBinding(() => this.Vm.WorkingOnIt).WhenSourceChanges(() =>
             {
                 _progressBar.Visibility = Vm.WorkingOnIt ? ViewStates.Visible : ViewStates.Gone;
             });

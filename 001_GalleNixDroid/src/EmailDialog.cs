@@ -84,6 +84,12 @@ namespace GalleNix.Droid
 					// view-model calls happen on the main thread.
 					Vm.AddContactAsync(_emailField.Text.ToLowerInvariant(), false, false).ContinueWith(async t =>
 					{
+						// A contact that was not added keeps the dialog open with an error.
+						if (t.Exception != null || t.Result == null)
+						{
+							_emailField.Error = _resources.GetString("UnknownError");
+							return;
+						}
 						// The lookup compares against the lowercased text, so it only finds the
 						// contact if Contacts stores emails in lower case; with no match, null is
 						// passed on.

@@ -31,6 +31,7 @@ namespace GalleNix.Droid
     public class EmailLoginActivity : ActivityBaseEx
     {
         private Binding progressBarBinding;
+        private Binding progressBarVisibilityBinding;
         private Binding _loginBtnBinding;
         private ProgressBar _progressBar;
         private Button _loginBtn;
@@ -42,6 +43,7 @@ namespace GalleNix.Droid
         private MaterialEditText _emailField;
 
         private Binding emailBinding;
+        private Binding emailTextBinding;
 
         /// <summary>
         /// Enables the login button, field and progress bar only while the view model is idle;
@@ -67,9 +69,7 @@ namespace GalleNix.Droid
                     _emailField.Enabled = !Vm.WorkingOnIt;
                 };
             });
-            // This reuses emailBinding, so only the e-mail text binding stays held in the field
-            // and the earlier enable binding loses that reference.
-            emailBinding = this.SetBinding(() => Vm.MyEmail).WhenSourceChanges(() =>
+            emailTextBinding = this.SetBinding(() => Vm.MyEmail).WhenSourceChanges(() =>
             {
                 {
                     _emailField.Text = Vm.MyEmail;
@@ -80,7 +80,7 @@ namespace GalleNix.Droid
                 _progressBar.Indeterminate = Vm.WorkingOnIt;
             });
 
-            this.SetBinding(() =>Vm.WorkingOnIt).WhenSourceChanges(() =>
+            progressBarVisibilityBinding = this.SetBinding(() =>Vm.WorkingOnIt).WhenSourceChanges(() =>
             {
                 _progressBar.Visibility = Vm.WorkingOnIt ? ViewStates.Visible : ViewStates.Gone;
             });
@@ -107,7 +107,7 @@ namespace GalleNix.Droid
                 await Dialog.ShowError(_resources.GetString("ProvideValidEmail"), _resources.GetString("InvalidEmailTitle"), "Ok", null);
                 return;
             }
-            var email = _emailField.Text.ToLower();
+            var email = _emailField.Text.ToLowerInvariant();
             _accountService.SessionEmail = email;
             Vm.MyEmail = email;
 

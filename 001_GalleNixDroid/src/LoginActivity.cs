@@ -42,9 +42,9 @@ namespace GalleNix.Droid
 
     /// <summary>
     /// Binding references are kept in fields so they are not collected while the activity lives.
-    /// The visibility binding on line 72 is not stored.
     /// </summary>
     Binding progressBarBinding;
+    Binding progressBarVisibilityBinding;
     Binding emailBinding;
     Binding passwordBinding;
     Binding loginBtnBinding;
@@ -75,7 +75,7 @@ namespace GalleNix.Droid
       {
         _progressBar.Indeterminate = Vm.WorkingOnIt;
       });
-      this.SetBinding(() => Vm.WorkingOnIt).WhenSourceChanges(() =>
+      progressBarVisibilityBinding = this.SetBinding(() => Vm.WorkingOnIt).WhenSourceChanges(() =>
       {
         _progressBar.Visibility = Vm.WorkingOnIt ? Android.Views.ViewStates.Visible : Android.Views.ViewStates.Gone;
       });

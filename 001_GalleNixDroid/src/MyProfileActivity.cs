@@ -102,6 +102,7 @@ namespace GalleNix.Droid
 
       var name = string.IsNullOrEmpty(contact.Name) ? string.Empty : contact.Name;
       nameTV.Text = name;
+      _nameChanged = false;
 
       // The pre-draw listener is added only after path is known, because OnPreDraw reads it.
       path = await _fileService.GetFilePathAsync("contacts", contact.ImageName);
@@ -120,8 +121,8 @@ namespace GalleNix.Droid
     }
 
     /// <summary>
-    /// Setting nameTV.Text in OnCreate or OnRestoreInstanceState also fires this handler. That
-    /// marks the name as changed even when the user has not typed.
+    /// Setting nameTV.Text in OnCreate or OnRestoreInstanceState also fires this handler. OnCreate
+    /// clears the mark again after loading the name.
     /// </summary>
     void nameTVChanged(object sender, Android.Text.AfterTextChangedEventArgs e)
     {
@@ -139,7 +140,8 @@ namespace GalleNix.Droid
       // 12 is the request code passed in openImageIntent.
       if (resultCode == Result.Ok && requestCode == 12)
       {
-        if (data != null)
+        // A camera app's answer has no URI, so there is no stream to open.
+        if (data != null && data.Data != null)
         {
           var uri = data.Data;
           using (var stream = ContentResolver.OpenInputStream(uri))

@@ -39,8 +39,9 @@ namespace GalleNix.Droid
 		private com.rengwuxian.materialedittext.MaterialEditText _nameField;       
 		private Button _registerBtn;
 		private CheckBox _privacyCheckBox;
+		private bool _abortLogged;
 
-		private Binding progressBarBinding, emailBinding, nameBinding, registerBtnBinding;
+		private Binding progressBarBinding, progressBarVisibilityBinding, emailBinding, nameBinding, registerBtnBinding;
 
 
 		private IAccountService _accountService;
@@ -83,12 +84,11 @@ namespace GalleNix.Droid
 			if (Build.VERSION.SdkInt >= Build.VERSION_CODES.Lollipop)
 				Window.AddFlags(Android.Views.WindowManagerFlags.DrawsSystemBarBackgrounds);
 
-			// Bindings are kept in fields so they are not collected while the activity lives; the
-			// visibility binding is not kept.
+			// Bindings are kept in fields so they are not collected while the activity lives.
 			progressBarBinding = this.SetBinding (() => Vm.WorkingOnIt).WhenSourceChanges (() => {
 				_progressBar.Indeterminate = Vm.WorkingOnIt;
 			});
-			this.SetBinding (() => Vm.WorkingOnIt).WhenSourceChanges (() => {				
+			progressBarVisibilityBinding = this.SetBinding (() => Vm.WorkingOnIt).WhenSourceChanges (() => {				
 				_progressBar.Visibility = Vm.WorkingOnIt ? ViewStates.Visible : ViewStates.Gone;
 			});
 
@@ -168,6 +168,7 @@ namespace GalleNix.Droid
 			else
 			{
 				base.OnBackPressed();
+				_abortLogged = true;
 				// Only the first missing step is logged, in this order: email, name, terms.
 				if (string.IsNullOrEmpty(_emailField.Text))
 				{
@@ -185,12 +186,16 @@ namespace GalleNix.Droid
 		}
 
 		/// <summary>
-		/// Runs on every destroy, including after a successful sign-up, so an abort event can be
-		/// logged twice with OnBackPressed.
+		/// Runs on every destroy, including after a successful sign-up; an abort already logged by
+		/// Back or the up arrow is not logged again.
 		/// </summary>
 		protected override void OnDestroy()
 		{
 			base.OnDestroy();
+			if (_abortLogged)
+			{
+				return;
+			}
 			if (string.IsNullOrEmpty(_emailField.Text))
 			{
 				Flurry.Analytics.FlurryAgent.LogEvent("REGISTRATION_ABORTED_NO_EMAIL");
@@ -247,6 +252,7 @@ namespace GalleNix.Droid
 					return true;
 					// else fire the default OnBackFired action.
 				}
+				_abortLogged = true;
 				Finish ();
 			}
 			return base.OnOptionsItemSelected (item);
@@ -412,7 +418,7 @@ namespace GalleNix.Droid
 					bool wasDeleted = await _accountService.DeleteOldData (_accountService.SessionEmail);
 					// The stored username is trimmed and lower-cased, while SessionEmail keeps the
 					// raw text.
-					_storageService.Set ("username", Vm.MyEmail.Trim ().ToLower ());
+					_storageService.Set ("username", Vm.MyEmail.Trim ().ToLowerInvariant ());
 					Vm.WorkingOnIt = false;
 					// The profile is prepared before opening chat, so the chat starts with the
 					// entered name.

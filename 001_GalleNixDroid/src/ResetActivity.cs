@@ -40,7 +40,7 @@ namespace GalleNix.Droid
 		private Button _resetBtn;
 		private TextView _privacyText;
 
-		private Binding progressBarBinding, emailBinding, resetBtnBinding;
+		private Binding progressBarBinding, progressBarVisibilityBinding, emailBinding, resetBtnBinding;
 
 
 		/// <summary>
@@ -74,7 +74,7 @@ namespace GalleNix.Droid
 			progressBarBinding = this.SetBinding (() => Vm.WorkingOnIt).WhenSourceChanges (() => {
 				_progressBar.Indeterminate = Vm.WorkingOnIt;
 			});
-			this.SetBinding (() => Vm.WorkingOnIt).WhenSourceChanges (() => {				
+			progressBarVisibilityBinding = this.SetBinding (() => Vm.WorkingOnIt).WhenSourceChanges (() => {				
 				_progressBar.Visibility = Vm.WorkingOnIt ? ViewStates.Visible : ViewStates.Gone;
 			});
 
@@ -127,9 +127,8 @@ namespace GalleNix.Droid
 		{
 			if (item.ItemId == Android.Resource.Id.Home)
 			{ 
-				// This looks in SupportFragmentManager, but ShowCodeDialog adds the dialog through
-				// FragmentManager, so this lookup cannot find it.
-				var uiManager = this.SupportFragmentManager;
+				// ShowCodeDialog adds the dialog through FragmentManager, so it is looked up there.
+				var uiManager = this.FragmentManager;
 				var dialog = uiManager.FindFragmentByTag("dialog");
 				// if dialog exists, close the dialog
 				if (dialog != null)
@@ -228,7 +227,7 @@ namespace GalleNix.Droid
 					// The code is kept in the view model so the CHANGE_PSW branch can later log in
 					// with it.
 					Vm.MyTempCode = code;
-					_storageService.Set ("username", Vm.MyEmail.Trim().ToLower());
+					_storageService.Set ("username", Vm.MyEmail.Trim().ToLowerInvariant());
 					await App.Locator.Chat.PrepareProfileAsync ();
 
 					StartActivity (typeof(ChatActivity));

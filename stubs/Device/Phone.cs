@@ -106,7 +106,7 @@ namespace Device
                 case "start":
                     if (!Host.AppAssembly.GetTypes().Any(t => typeof(Android.App.Activity).IsAssignableFrom(t) && (t.Name == p.FirstOrDefault() || t.FullName == p.FirstOrDefault()))) return "no activity " + arg;
                     Host.Start(p[0], Pairs(p.Length > 1 ? p[1] : "")); return null;
-                default: return "unknown command; commands: show, tap ID[:N] | \"TEXT\"[:N], longtap ID[:N], type ID TEXT, check ID, menu ITEM, back, answer BUTTON, drag ID:N ONTO-ID, pick contact NAME | pick image FILE, push KEY=VALUE..., notification N, network on|off, start ACTIVITY [KEY=VALUE...], wait MS, quit";
+                default: return "unknown command; commands: show, tap ID[:N] | \"TEXT\"[:N], longtap ID[:N], type ID TEXT, check ID, menu ITEM, back, answer BUTTON, drag ID:N ONTO-ID, pick contact NAME | pick image FILE | pick camera, push KEY=VALUE..., notification N, network on|off, start ACTIVITY [KEY=VALUE...], wait MS, quit";
             }
         }
 
@@ -129,8 +129,9 @@ namespace Device
         string Pick(string kind, string what)
         {
             if (Host.PendingPick == null) return "no picker open";
+            if (kind == "camera") { Host.DeliverResult(Result.Ok, new Intent()); return null; } // a camera app's answer: no URI (its photo is a bitmap extra, left out here)
             var uri = kind == "contact" ? Contact(what) : kind == "image" ? Image(what) : null;
-            if (uri == null) return kind == "contact" || kind == "image" ? "no " + kind + " " + what : "pick contact NAME | pick image FILE";
+            if (uri == null) return kind == "contact" || kind == "image" ? "no " + kind + " " + what : "pick contact NAME | pick image FILE | pick camera";
             Host.DeliverResult(Result.Ok, new Intent().SetData(uri));
             return null;
         }
