@@ -81,7 +81,8 @@ namespace Tests.Jobs
             {
                 ClientServerCommon.Settings.ServerAddress = address;
             }
-            Assert.Equal(new[] { "dora@x.test", "local@x.test" }, listed.Select(c => c.Email).OrderBy(e => e));
+            // local@x.test's flag was cleared when the server's list left it out.
+            Assert.Equal(new[] { "dora@x.test" }, listed.Select(c => c.Email));
         }
     }
 }

@@ -57,21 +57,21 @@ namespace Common.Services
             }
             catch (Exception)
             {
-                return new CommunicationMessage<MyInfoCommunicationModel> { Success = false };
+                return new CommunicationMessage<MyInfoCommunicationModel> { Success = false, Error = CommunicationError.ConnectionError };
             }
         }
 
         /// <summary>
-        /// Exceptions are swallowed; if the server logout throws, the stored username and
-        /// SessionEmail are left in place.
+        /// The stored username and SessionEmail are cleared first, so the user is logged out
+        /// locally even if the server logout throws; that exception is swallowed.
         /// </summary>
         public void Logout()
         {
             try
             {
-                _serverApi.Logout();
                 _storageService.Remove("username");
                 SessionEmail = null;
+                _serverApi.Logout();
             }
             catch (Exception)
             {

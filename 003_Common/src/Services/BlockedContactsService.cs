@@ -38,7 +38,14 @@ namespace Common.Services
             // runs only on failure.
             if (blockedUserEmails.Success)
             {
-                // An empty server list returns right away without clearing local IsBlocked flags.
+                // Local flags of contacts the server no longer lists are cleared first, so the
+                // offline fallback does not show them.
+                foreach (var contact in contactTable.Where(c => c.IsBlocked && !blockedUserEmails.Item.Contains(c.Email)))
+                {
+                    contact.IsBlocked = false;
+                    await _sqliteService.UpdateContact(contact);
+                }
+
                 if (!blockedUserEmails.Item.Any())
                 {
                     return contactListItems;
@@ -121,10 +128,13 @@ namespace Common.Services
             if (!response.Success) return false;
             //Check if Response is succesfull!!!
             var contact = await _sqliteService.GetContactByEmail(email);
-            // Throws if the contact is not stored locally, unlike UnblockContactAsync, which
-            // checks for null.
-            contact.IsBlocked = true;
-            await _sqliteService.UpdateContact(contact);
+            // A contact that is not stored locally still counts as blocked, since the server
+            // already accepted the request.
+            if (contact != null)
+            {
+                contact.IsBlocked = true;
+                await _sqliteService.UpdateContact(contact);
+            }
             return true;
         }
 

@@ -542,11 +542,12 @@ namespace Common.Services
                             {
                                 var message = chatItem.Message;
                                 // Messages over 1024 characters are cut down. CRLF pairs are first
-                                // turned into LF, then the text is cut to 1024, so a
+                                // turned into LF, then a text still over 1024 is cut to 1024, so a
                                 // 1500-character text goes out as its first 1024 characters.
                                 if (message != null && message.Length > 1024)
                                 {
-                                    message = message.Replace("\r\n", "\n").Substring(0, 1024);
+                                    message = message.Replace("\r\n", "\n");
+                                    message = message.Substring(0, Math.Min(message.Length, 1024));
                                 }
 
                                 var sendModel = new SendChatItemModel
@@ -566,6 +567,8 @@ namespace Common.Services
                                     {
                                         chatItem.ChatItemType = (int)MessageType.Text;
                                         chatItem.Message = "ERROR";
+                                        sendModel.ItemType = chatItem.ChatItemType;
+                                        sendModel.Message = chatItem.Message;
                                     }
                                     else
                                     {
@@ -729,13 +732,13 @@ namespace Common.Services
 
         private async void hubService_HubConnected()
         {
-            // Before StartService runs, a throwaway token source is used, so this receive run
-            // cannot be cancelled by StopService.
+            // Before StartService runs, a throwaway token source is used, so this receive run and
+            // profile refresh cannot be cancelled by StopService.
             var cts = _cancelSend ?? new CancellationTokenSource();
             ReceiveMessages(cts.Token);
             // After reconnecting, the user's own profile is refreshed from the server once it is
             // newer there.
-            await UpdateProfile();
+            await UpdateProfile(cts.Token);
         }
 
         private void hubService_NewMessageArrived()
@@ -778,11 +781,14 @@ namespace Common.Services
                         try
                         {
                             var messages = await _server.GetMessagesAsync(token, version);
-                            // Any failure with a listener attached ends this run. Authentication
-                            // and server errors also stop the service.
-                            if (messages.Success == false && CommunicationFailed != null)
+                            // Any failure ends this run and is told to a listener, if one is
+                            // attached. Authentication and server errors also stop the service.
+                            if (messages.Success == false)
                             {
-                                CommunicationFailed(messages.Error);
+                                if (CommunicationFailed != null)
+                                {
+                                    CommunicationFailed(messages.Error);
+                                }
                                 if (messages.Error == CommunicationError.AuthenticationFailed  || messages.Error == CommunicationError.Server)
                                 {
                                     StopService();
@@ -857,7 +863,12 @@ namespace Common.Services
                                                 var thumbFile = await _fileService.CreateFileAsync("thumbnails", chatItem.ImageName);
                                                 using (var toStream = await thumbFile.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
                                                 {
-                                                    toStream.Write(message.Thumbnail, 0, message.Thumbnail.Length);
+                                                    // A picture sent without thumbnail bytes is stored with an
+                                                    // empty thumbnail file.
+                                                    if (message.Thumbnail != null)
+                                                    {
+                                                        toStream.Write(message.Thumbnail, 0, message.Thumbnail.Length);
+                                                    }
                                                     toStream.Flush();
                                                     // The row is inserted after the image bytes are
                                                     // written and flushed. The event fires only when the
@@ -874,8 +885,10 @@ namespace Common.Services
                                                 // if picture saving enabled and not a gif, save image on device
                                                 if (ServiceLocator.Current.GetInstance<ISettingsService>().GetPictureSavingSetting() && message.ItemType != (int)MessageType.GIF)
                                                 {
-                                                    var imageStream = await thumbFile.OpenAsync(PCLStorage.FileAccess.ReadAndWrite);
-                                                    await _imageProvider.SaveImageOnDeviceFolder(imageStream, chatItem.ImageName);
+                                                    using (var imageStream = await thumbFile.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
+                                                    {
+                                                        await _imageProvider.SaveImageOnDeviceFolder(imageStream, chatItem.ImageName);
+                                                    }
                                                 }
                                             }
                                             else
@@ -913,6 +926,9 @@ namespace Common.Services
                         }
                         catch (Exception)
                         {
+                            // Any other error ends this run, as a failure does; the next new
+                            // message or hub connection fetches again.
+                            break;
                         }
                     }
 
@@ -1111,7 +1127,11 @@ namespace Common.Services
                             if (serverProfile.Thumbnail != null) 
                             {
                                 var serverImagePath = await _profileService.SaveNewProfileImageFromByteArrayAsync(serverProfile.Thumbnail);
-                                profile.ImageName = Path.GetFileName(serverImagePath);
+                                // A failed write returns null and keeps the stored image name.
+                                if (serverImagePath != null)
+                                {
+                                    profile.ImageName = Path.GetFileName(serverImagePath);
+                                }
                             }
 
                             await _profileService.SaveProfileAsync(profile);
@@ -1120,8 +1140,9 @@ namespace Common.Services
                 }
                 catch
                 {
-                    // Any error restarts the attempt at once. The loop ends only on success or
-                    // cancellation.
+                    // Any error restarts the attempt after 3 seconds. The loop ends only on
+                    // success or cancellation.
+                    await Task.Delay(TimeSpan.FromSeconds(3));
                     continue;
                 }
 

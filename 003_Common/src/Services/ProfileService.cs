@@ -32,9 +32,11 @@ namespace Common.Services
             {
                 var imageName = Guid.NewGuid().ToString();
                 await _fileService.CreateFileAsync("contacts", imageName);
-                // An Id of 0 makes SaveProfileAsync insert a new row. An existing profile keeps
-                // its Id and is updated instead.
-                await SaveProfileAsync(new Models.Contact { Id = currentProfile == null ? 0 : currentProfile.Id, Account = currentAccount.Username.ToLower(), Email = currentAccount.Username.ToLower(), ImageName = imageName, ClientTimeStamp = 0 });
+                // A new profile has Id 0, so SaveProfileAsync inserts a row. An existing profile
+                // keeps its Id, name and stamps and is updated with the image name only.
+                if (currentProfile != null)
+                    currentProfile.ImageName = imageName;
+                await SaveProfileAsync(currentProfile ?? new Models.Contact { Id = 0, Account = currentAccount.Username.ToLower(), Email = currentAccount.Username.ToLower(), ImageName = imageName, ClientTimeStamp = 0 });
             }
         }
 
@@ -46,7 +48,12 @@ namespace Common.Services
             {
                 var imageName = Guid.NewGuid().ToString();
                 await _fileService.CreateFileAsync("contacts", imageName);
-                await SaveProfileAsync(new Models.Contact { Id = currentProfile == null ? 0 : currentProfile.Id, Account = currentAccount.Username.ToLower(), Name = name, Email = currentAccount.Username.ToLower(), ImageName = imageName, ClientTimeStamp = 0 });
+                if (currentProfile != null)
+                {
+                    currentProfile.ImageName = imageName;
+                    currentProfile.Name = name;
+                }
+                await SaveProfileAsync(currentProfile ?? new Models.Contact { Id = 0, Account = currentAccount.Username.ToLower(), Name = name, Email = currentAccount.Username.ToLower(), ImageName = imageName, ClientTimeStamp = 0 });
             }
         }
 
@@ -83,13 +90,13 @@ namespace Common.Services
             // from the database, not this edited object.
             _myProfile = null;
             var oldFile = await _fileService.GetFileAsync("contacts", profile.ImageName);
-            if (oldFile != null)
-                await oldFile.DeleteAsync();
             profile.ImageName = Guid.NewGuid().ToString();
             // A null stream resets the profile to the "DefaultImage" name and returns null rather
             // than a path.
             if (pickedFile == null)
             {
+                if (oldFile != null)
+                    await oldFile.DeleteAsync();
                 profile.ImageName = null;
                 profile.ClientTimeStamp = DateTime.UtcNow.Ticks;
                 profile.ImageName = "DefaultImage";
@@ -97,10 +104,12 @@ namespace Common.Services
             }
             else
             {
-                // If the thumbnail copy fails, nothing is saved and null is returned, even though
-                // the old file is already deleted.
+                // If the thumbnail copy fails, nothing is saved and null is returned; the old file
+                // is deleted only after the copy succeeded.
                 if (await _fileService.CopyThumbnailAsync(pickedFile, "contacts", profile.ImageName, Helper.ClientSettings.ContactThumbnailSize))
                 {
+                    if (oldFile != null)
+                        await oldFile.DeleteAsync();
                     profile.ClientTimeStamp = DateTime.UtcNow.Ticks;
                     await SaveProfileAsync(profile);
                     var path = await _fileService.GetFilePathAsync("contacts", profile.ImageName);
@@ -118,18 +127,20 @@ namespace Common.Services
             if (profile == null)
                 return null;
 
-            // There is no old file to delete when the profile has no image name.
-            if (!string.IsNullOrEmpty(profile.ImageName))
-            {
-                var oldFile = await _fileService.GetFileAsync("contacts", profile.ImageName);
-                if (oldFile != null)
-                    await oldFile.DeleteAsync();
-            }
-
+            var oldImageName = profile.ImageName;
             profile.ImageName = Guid.NewGuid().ToString();
 
             if (await _fileService.WriteByteArrayAsync(data, "contacts", profile.ImageName))
             {
+                // The old file is deleted only after the new one is written. There is none to
+                // delete when the profile had no image name.
+                if (!string.IsNullOrEmpty(oldImageName))
+                {
+                    var oldFile = await _fileService.GetFileAsync("contacts", oldImageName);
+                    if (oldFile != null)
+                        await oldFile.DeleteAsync();
+                }
+
                 await SaveProfileAsync(profile);
                 var path = await _fileService.GetFilePathAsync("contacts", profile.ImageName);
                 return path;
@@ -147,6 +158,8 @@ namespace Common.Services
         public async Task<Models.Contact> LoadMyProfileAsync()
         {
             var profile = await GetMyProfileAsync();
+            if (profile == null)
+                return null;
             var wcfAccount = await _commService.ReadProfilesAsync(new CommunicationListMessage<ProfileModel>
             {
                 Item = new List<ProfileModel>
@@ -178,8 +191,9 @@ namespace Common.Services
                         // read again here.
                         await GetMyProfileAsync();
                         // The path's file name is the new GUID image name. If the write failed,
-                        // the path is null and GetFileName returns null.
-                        _myProfile.ImageName = System.IO.Path.GetFileName(path);
+                        // the path is null and the stored image name is kept.
+                        if (path != null)
+                            _myProfile.ImageName = System.IO.Path.GetFileName(path);
                     }
                     await SaveProfileAsync(_myProfile);
                     return await GetMyProfileAsync();

@@ -55,12 +55,16 @@ namespace Common.ViewModel
         {
             WorkingOnIt = true;
             var myContact = await _profileService.GetMyProfileAsync();
-            Email = myContact.Email;
-            // A missing name becomes an empty string so SaveAsync can call Trim on it and bindings
-            // never see null.
-            Name = string.IsNullOrEmpty(myContact.Name) ? string.Empty : myContact.Name;
-            var imageFullPath = await _fileService.GetFilePathAsync("contacts", myContact.ImageName);
-            ImagePath = imageFullPath;
+            // With no stored profile yet the fields stay as they are; SaveAsync then saves nothing.
+            if (myContact != null)
+            {
+                Email = myContact.Email;
+                // A missing name becomes an empty string so SaveAsync can call Trim on it and
+                // bindings never see null.
+                Name = string.IsNullOrEmpty(myContact.Name) ? string.Empty : myContact.Name;
+                var imageFullPath = await _fileService.GetFilePathAsync("contacts", myContact.ImageName);
+                ImagePath = imageFullPath;
+            }
             WorkingOnIt = false;
         }
 
