@@ -32,7 +32,7 @@ namespace Common.Services
             {
                 // The stored username is trimmed and lower-cased again on read, so e-mail lookups
                 // elsewhere compare case-insensitively.
-                account.Username = _storageService.Get("username").ToString().Trim().ToLower();
+                account.Username = _storageService.Get("username").ToString().Trim().ToLowerInvariant();
             }
             return account;
         }
@@ -49,7 +49,7 @@ namespace Common.Services
                 var result = await _serverApi.LoginAsync(username, password);
                 if (result.Success)
                 {
-                    _storageService.Set("username", username.Trim().ToLower());
+                    _storageService.Set("username", username.Trim().ToLowerInvariant());
                     return result;
                 }
 
@@ -117,7 +117,7 @@ namespace Common.Services
                 {
                     // After a confirmed registration the e-mail becomes the stored username, just
                     // as after a successful login.
-                    _storageService.Set("username", email.Trim().ToLower());
+                    _storageService.Set("username", email.Trim().ToLowerInvariant());
                     return result;
                 }
                 return result;
@@ -276,7 +276,7 @@ namespace Common.Services
 
                 if (result.Success)
                 {
-                    _storageService.Set("username", sessionEmail.Trim().ToLower());
+                    _storageService.Set("username", sessionEmail.Trim().ToLowerInvariant());
                     return result;
                 }
                 return result;

@@ -190,7 +190,7 @@ namespace Common.Services
                 cancellationToken.ThrowIfCancellationRequested();
                 // Each device contact needs at least one email. Only the first is used, trimmed
                 // and lowercased before the lookup.
-                var email = contact.Emails.FirstOrDefault().Trim().ToLower();
+                var email = contact.Emails.FirstOrDefault().Trim().ToLowerInvariant();
                 var contactWithSameEmail = await _sqliteService.GetContactByEmail(email);               
                 if (contactWithSameEmail == null)
                 {
@@ -810,7 +810,7 @@ namespace Common.Services
                                     {
                                         // Sender emails are matched trimmed and case-insensitive,
                                         // and only among contacts of the current account.
-                                        var contact = contacts.FirstOrDefault(c => c.Email.Trim().ToLower() == message.SenderEmail.Trim().ToLower() && c.Account == _currentAccountEmail);
+                                        var contact = contacts.FirstOrDefault(c => c.Email.Trim().ToLowerInvariant() == message.SenderEmail.Trim().ToLowerInvariant() && c.Account == _currentAccountEmail);
                                         if (contact == null)
                                         {
                                             // contact does not exist on this device -> most likely the user was restored -> create local contact

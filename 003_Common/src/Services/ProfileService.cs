@@ -36,7 +36,7 @@ namespace Common.Services
                 // keeps its Id, name and stamps and is updated with the image name only.
                 if (currentProfile != null)
                     currentProfile.ImageName = imageName;
-                await SaveProfileAsync(currentProfile ?? new Models.Contact { Id = 0, Account = currentAccount.Username.ToLower(), Email = currentAccount.Username.ToLower(), ImageName = imageName, ClientTimeStamp = 0 });
+                await SaveProfileAsync(currentProfile ?? new Models.Contact { Id = 0, Account = currentAccount.Username.ToLowerInvariant(), Email = currentAccount.Username.ToLowerInvariant(), ImageName = imageName, ClientTimeStamp = 0 });
             }
         }
 
@@ -53,7 +53,7 @@ namespace Common.Services
                     currentProfile.ImageName = imageName;
                     currentProfile.Name = name;
                 }
-                await SaveProfileAsync(currentProfile ?? new Models.Contact { Id = 0, Account = currentAccount.Username.ToLower(), Name = name, Email = currentAccount.Username.ToLower(), ImageName = imageName, ClientTimeStamp = 0 });
+                await SaveProfileAsync(currentProfile ?? new Models.Contact { Id = 0, Account = currentAccount.Username.ToLowerInvariant(), Name = name, Email = currentAccount.Username.ToLowerInvariant(), ImageName = imageName, ClientTimeStamp = 0 });
             }
         }
 

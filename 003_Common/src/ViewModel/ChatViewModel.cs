@@ -166,7 +166,7 @@ namespace Common.ViewModel
         /// </summary>
         public async Task<ContactListItem> AddContactAsync(string email, bool select, bool notify)
         {
-            var contact = await _chatService.AddContactAsync(email.Trim().ToLower(), Account);
+            var contact = await _chatService.AddContactAsync(email.Trim().ToLowerInvariant(), Account);
             if (contact != null && !Contacts.Any(c => c.Email == contact.Email))
             {
                 Contacts.Insert(0, contact);
