@@ -134,19 +134,23 @@ namespace GalleNix.Droid
 
         /// <summary>
         /// The position comes from the holder's AdapterPosition, which can be -1 (NO_POSITION)
-        /// while a layout is pending.
+        /// while a layout is pending; such a press is ignored.
         /// </summary>
         private async void MessageLongClicked(int position)
         {
+            if (position < 0)
+            {
+                return;
+            }
+            // The item is looked up when pressed, so a list change while the dialog is open does
+            // not change which message is deleted.
+            var message = Vm.ChatItemsReceivedOnly[position];
             await Dialog.ShowMessage("Delete this message?", "Delete", "YES", "NO",
                 async (confirmed)=>
                     {
                         if (confirmed)
                         {
-                            // The item is looked up by position only after confirmation, so if the
-                            // list changed while the dialog was open a different message can be
-                            // deleted.
-                            await Vm.DeleteOneMessage(Vm.ChatItemsReceivedOnly[position]);
+                            await Vm.DeleteOneMessage(message);
                         }
                     });
 
@@ -166,6 +170,12 @@ namespace GalleNix.Droid
             Vm.StopHub();
 
 
+        }
+
+        protected override void OnDestroy()
+        {
+            adapter.Release();
+            base.OnDestroy();
         }
         #endregion
 

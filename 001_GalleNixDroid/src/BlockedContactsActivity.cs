@@ -62,8 +62,17 @@ namespace GalleNix.Droid
             var layoutManager = new LinearLayoutManager(this);
             recyclerView.SetLayoutManager(layoutManager);
 
-            var adapter = new BlockedCustomAdapter(this);
+            adapter = new BlockedCustomAdapter(this);
             recyclerView.SetAdapter(adapter);
+        }
+
+        private BlockedCustomAdapter adapter;
+
+        protected override void OnDestroy()
+        {
+            // Null when the screen goes before the blocked contacts are loaded.
+            adapter?.Release();
+            base.OnDestroy();
         }
     }
 }

@@ -29,9 +29,17 @@ namespace GalleNix.Droid
 			_context = context;
 			_resources = ServiceLocator.Current.GetInstance<IResources>();
 
-			// The subscription is never removed here, so the view model keeps this adapter alive
-			// for as long as the view model itself lives.
+			// Subscribed until Release, which the owning screen calls when it is destroyed.
 			Vm.ContactsCollectionChanged += ContactsCollectionChanged;
+		}
+
+		/// <summary>
+		/// Stops following the view model, so the shared view model no longer keeps this adapter
+		/// and its context.
+		/// </summary>
+		public void Release()
+		{
+			Vm.ContactsCollectionChanged -= ContactsCollectionChanged;
 		}
 
 		public BlockedContactViewModel Vm
@@ -71,16 +79,20 @@ namespace GalleNix.Droid
 
 		public async void BlockedItemClicked(int position)
 		{
-			// The position is captured when the row is tapped; if the list changes before the user
-			// confirms, the same index may point at another contact.
+			// A tap while a layout is pending has no position (-1) and is ignored.
+			if (position < 0)
+			{
+				return;
+			}
+			// The contact is read when the row is tapped, so a list change before the user confirms
+			// does not change which contact is unblocked. It is still needed after unblocking, which
+			// may remove it from BlockedContacts, to add to Chat.Contacts.
+			var contact = Vm.BlockedContacts[position];
 			await ServiceLocator.Current.GetInstance<IDialogService>().ShowMessage("Unblock\n" + Vm.BlockedContacts[position].Name + "\n" + Vm.BlockedContacts[position].Email + "?", "Unblock", _resources.GetString("Yes"), _resources.GetString("No"), async confirmed =>
 			{
 				if (confirmed)
 				{
-					// The contact is read before unblocking, because unblocking may remove it from
-					// BlockedContacts, and it is still needed after that to add to Chat.Contacts.
-					var contact = Vm.BlockedContacts[position];
-					if (await Vm.UnblockContact(Vm.BlockedContacts[position]))
+					if (await Vm.UnblockContact(contact))
 					{
 						App.Locator.Chat.Contacts.Add(contact);
 					}

@@ -257,9 +257,9 @@ namespace GalleNix.Droid
 
         public override int Opacity {
             get {
-                // Returns 100 rather than a PixelFormat constant; the framework reads whatever
-                // this property returns as the drawable's opacity.
-                return 100;
+                // PixelFormat.TRANSLUCENT (-3): only the borders and the wrapped background are
+                // drawn, so what lies behind may show through.
+                return -3;
             }
         }
 

@@ -112,6 +112,7 @@ namespace GalleNix.Droid
 
         
         private ContactsRecyclerViewFragment crvfrag;
+        private MessagesCustomAdapter itemsadapter;
         GcmServiceConnection gcmServiceConnection;
 
         void InitIABService()
@@ -250,7 +251,7 @@ namespace GalleNix.Droid
             cdrrv.SetLayoutManager(hlayout);
             cdrrv.Drag += OnDrag;             
             // Plug the adapter into the RecyclerView:
-            var itemsadapter = new MessagesCustomAdapter(this, false);
+            itemsadapter = new MessagesCustomAdapter(this, false);
             cdrrv.SetAdapter(itemsadapter);          
             
 
@@ -390,12 +391,12 @@ namespace GalleNix.Droid
                 }
                 else
                 {
-                    this.RunOnUiThread(() =>
+                    this.RunOnUiThread(async () =>
                         {
                             try
                             {
                                 var blockedSvc = ServiceLocator.Current.GetInstance<IBlockedContactsService>();
-                                blockedSvc.GetBlockedContactsAsync();
+                                await blockedSvc.GetBlockedContactsAsync();
                             }
                             catch (Exception)
                             {
@@ -428,6 +429,8 @@ namespace GalleNix.Droid
         protected override void OnDestroy()
         {
             base.OnDestroy();
+            crvfrag.adapter.Release();
+            itemsadapter.Release();
             if (serviceConnection!=null && serviceConnection.Connected)
             {
                 serviceConnection.Disconnect();
@@ -473,8 +476,13 @@ namespace GalleNix.Droid
 
                 string senderemail = Intent.Extras.GetString("sender");
 
-                if (i == 999 && IsBound)
+                if (i == 999)
                 {
+                    // The binding above completes only after BindService returns, so it is waited
+                    // for; the request code is then taken off, so a later start of this screen does
+                    // not open the sender's chat again.
+                    await gcmServiceConnection.Connected.Task;
+                    Intent.PutExtra("requestCode", 0);
                     Binder.GetGcmService().Clear();
 
                     if (!string.IsNullOrWhiteSpace(senderemail) && crvfrag != null)
@@ -654,6 +662,8 @@ namespace GalleNix.Droid
                 SupportActionBar.SetDisplayHomeAsUpEnabled(true);
                 searchShown = false;
             }                    
+            // The field follows the toolbar now shown, for OnConfigurationChanged.
+            toolbar = oldToolbar;
         }
 
         public override bool OnOptionsItemSelected(IMenuItem item)
@@ -822,7 +832,7 @@ namespace GalleNix.Droid
                     {
                         FlurryAgent.LogEvent("NEW_CONTACT_AUTOMATICALLY");
                     }                   
-                    if (chatItem.ContactId == Vm.SelectedContact.Id)
+                    if (Vm.SelectedContact != null && chatItem.ContactId == Vm.SelectedContact.Id)
                     {
                         var adapter = FindViewById<Android.Support.V7.Widget.RecyclerView>(Resource.Id.CDRecyclerView);
                         adapter.ScrollToPosition(0);

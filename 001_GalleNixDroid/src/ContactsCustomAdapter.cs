@@ -52,8 +52,7 @@ namespace GalleNix.Droid
 
 			/// <summary>
 			/// Setting a new item moves the PropertyChanged subscription so the holder reacts only
-			/// to the contact it currently shows. Assigning null throws when the handler is
-			/// attached.
+			/// to the contact it currently shows; null leaves it following none.
 			/// </summary>
 			public ContactListItem Owner
 			{
@@ -68,7 +67,10 @@ namespace GalleNix.Droid
 						}
 	
 						_owner = value;
-						_owner.PropertyChanged += SomethingChangedInContact;
+						if (_owner != null)
+						{
+							_owner.PropertyChanged += SomethingChangedInContact;
+						}
 
 					}
 				}
@@ -194,19 +196,35 @@ namespace GalleNix.Droid
 		}
 
 		Context context;
+		readonly List<ContactViewHolder> holders = new List<ContactViewHolder>();
 
 		public ContactsCustomAdapter(Context context)
 		{
-
+			// Subscribed until Release, which the owning screen calls when it is destroyed.
 			Vm.ContactsCollectionChanged += ContactsCollectionChanged;
 			// Starts unfiltered by sharing the view model's collection itself, not a copy.
 			FilteredContacts = Vm.Contacts;
 			this.context = context;
 		}
 
+		/// <summary>
+		/// Stops following the view model and, row by row, its items, so the shared view model no
+		/// longer keeps this adapter, its rows and its context.
+		/// </summary>
+		public void Release()
+		{
+			Vm.ContactsCollectionChanged -= ContactsCollectionChanged;
+			foreach (var holder in holders)
+			{
+				holder.Owner = null;
+			}
+		}
+
 		public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup viewGroup, int position)
 		{
-			return new ContactViewHolder(LayoutInflater.From(viewGroup.Context).Inflate(Resource.Layout.contact, viewGroup, false), ContactItemClicked);
+			var holder = new ContactViewHolder(LayoutInflater.From(viewGroup.Context).Inflate(Resource.Layout.contact, viewGroup, false), ContactItemClicked);
+			holders.Add(holder);
+			return holder;
 		}
 
 		public override void OnBindViewHolder(RecyclerView.ViewHolder viewHolder, int position)
@@ -236,7 +254,7 @@ namespace GalleNix.Droid
 					   .Into(holder.ImageView);
 			}
 
-			// While filtering, rows are drawn neutral and no Owner is set, so property changes are
+			// While filtering, rows are drawn neutral and follow no contact, so property changes are
 			// not reflected.
 			if (FilterTurnedOn == false)
 			{
@@ -265,6 +283,7 @@ namespace GalleNix.Droid
 				holder.ContactLayout.SetBackgroundColor(Color.Transparent);
 				holder.TextView.SetTextColor(Application.Context.Resources.GetColor(Resource.Color.accent));
 				holder.HasMessagesView.SetBackgroundColor(Color.Transparent);
+				holder.Owner = null;
 			}
 		}
 

@@ -24,6 +24,7 @@ namespace GalleNix.Droid
 	public class Fullscreen : ActivityBaseEx
 	{
 		private RecyclerView fullScreenRecyclerView;
+		private MessagesCustomAdapter adapter;
 		private TextView emptyView;
 		private IAccountService _accountService;
 
@@ -57,7 +58,7 @@ namespace GalleNix.Droid
 			// there when a new message arrives for the open contact.
 			LinearLayoutManager manager = new LinearLayoutManager(this, LinearLayoutManager.Horizontal, true);		//True - reverse layout
 			fullScreenRecyclerView.SetLayoutManager(manager);
-			MessagesCustomAdapter adapter = new MessagesCustomAdapter(this, true);
+			adapter = new MessagesCustomAdapter(this, true);
 			fullScreenRecyclerView.SetAdapter(adapter);
 
 			emptyView = FindViewById<TextView>(Resource.Id.empty_textview);
@@ -116,6 +117,12 @@ namespace GalleNix.Droid
 			Vm.StopHub();
 		}
 
+		protected override void OnDestroy()
+		{
+			adapter.Release();
+			base.OnDestroy();
+		}
+
 		public async void NewChatItemReceivedAsync(Common.Models.ChatItem chatItem, string imagePath)
 		{
 			Vm.NewChatItemReceivedAsync(chatItem, imagePath, addedItem =>
@@ -140,7 +147,7 @@ namespace GalleNix.Droid
 				}
 
 				//Is this message from current opened contact => scroll to end
-				if (chatItem.ContactId == Vm.SelectedContact.Id)
+				if (Vm.SelectedContact != null && chatItem.ContactId == Vm.SelectedContact.Id)
 				{
 					fullScreenRecyclerView.SmoothScrollToPosition(0);
 				}

@@ -67,12 +67,12 @@ namespace GalleNix.Droid
             // Rewinding to -1 makes the first MoveToNext land on row 0, also when the loader hands
             // back a cursor already read.
             cursor.MoveToPosition(-1);
-            // Positions 0 to 499 are read, so at most 500 photos are listed; column 1 is taken as
-            // the file path.
+            // Positions 0 to 499 are read, so at most 500 photos are listed; the projection is all
+            // columns, in no fixed order, so the file path column is looked up by name.
             while (cursor.MoveToNext() && cursor.Position < 500)
             {
-                // A Picture is built from the file path read out of column 1.
-                photoAlbum.Add(new Picture(cursor.GetString(1)));
+                // A Picture is built from the file path read out of that column.
+                photoAlbum.Add(new Picture(cursor.GetString(cursor.GetColumnIndex(MediaStore.Images.Media.InterfaceConsts.Data))));
             }
 
             mAdapter.mPhotoAlbum = photoAlbum;

@@ -48,15 +48,18 @@ namespace GalleNix.Droid
         }
 
         /// <summary>
-        /// OnStart runs again each time the activity becomes visible, and every run starts a fresh
-        /// import.
+        /// OnStart runs again each time the activity becomes visible; a run starts an import only
+        /// when none is running, so a return during an import lets that one finish alone.
         /// </summary>
         protected override async void OnStart()
         {
             base.OnStart();
 
             // Import Contacts
-            await AddDeviceContacts();
+            if (_importContactsCTS == null)
+            {
+                await AddDeviceContacts();
+            }
         }
 
         // First we read contacts from device and

@@ -103,12 +103,20 @@ namespace GalleNix.Droid
 
         public MessagesAllReceivedAdapter(Context context, bool iscleanMode)
         {
-            // Subscribed for the adapter's whole lifetime with no matching unsubscribe, so the
-            // view model keeps this adapter reachable.
+            // Subscribed until Release, which the owning screen calls when it is destroyed.
             Vm.ChatItemsReceivedCollectionChanged += ChatItemsReceivedCollectionChanged;
 
             this.context = context;
             IsCleanMode = iscleanMode;
+        }
+
+        /// <summary>
+        /// Stops following the view model, so the shared view model no longer keeps this adapter
+        /// and its context.
+        /// </summary>
+        public void Release()
+        {
+            Vm.ChatItemsReceivedCollectionChanged -= ChatItemsReceivedCollectionChanged;
         }
         public override int GetItemViewType(int position)
         {
@@ -155,6 +163,11 @@ namespace GalleNix.Droid
 
         private void OnContactClick(int position)
         {
+            // A tap while a layout is pending has no position (-1) and is ignored.
+            if (position < 0)
+            {
+                return;
+            }
             // The sender's email goes into "contactId", and the name falls back to the email when
             // it is empty.
             var contact = Vm.Contacts.FirstOrDefault(c => c.Id == Vm.ChatItemsReceivedOnly[position].ContactId);

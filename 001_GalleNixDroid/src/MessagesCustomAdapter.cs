@@ -32,6 +32,7 @@ namespace GalleNix.Droid
 			TextView messageTextView;
 			TextView timestampTextView;
 			ImageView imageView;
+			ChatListItem _owner;
 
 			/// <summary>
 			/// Counts holder constructions across all instances, for the debug log only.
@@ -48,6 +49,27 @@ namespace GalleNix.Droid
 			public ImageView ImageView
 			{
 				get { return imageView; }
+			}
+
+			/// <summary>
+			/// Setting a new item moves the PropertyChanged subscription, so the holder follows only
+			/// the item it shows now; null leaves it following none.
+			/// </summary>
+			public ChatListItem Owner
+			{
+				get { return _owner; }
+				set
+				{
+					if (_owner != null)
+					{
+						_owner.PropertyChanged -= SomethingChangedInMessage;
+					}
+					_owner = value;
+					if (_owner != null)
+					{
+						_owner.PropertyChanged += SomethingChangedInMessage;
+					}
+				}
 			}
 
 			public void SomethingChangedInMessage(object sender, PropertyChangedEventArgs e)
@@ -98,12 +120,27 @@ namespace GalleNix.Droid
 		}
 		Context context;
 		bool _fullscreenMode;
+		readonly List<MessagesViewHolder> holders = new List<MessagesViewHolder>();
 		public MessagesCustomAdapter(Context context, bool fullscreen = false)
 		{
+			// Subscribed until Release, which the owning screen calls when it is destroyed.
 			Vm.ChatItemsCollectionChanged += ChatItemsCollectionChanged;
 
 			this.context = context;
 			this._fullscreenMode = fullscreen;
+		}
+
+		/// <summary>
+		/// Stops following the view model and, row by row, its items, so the shared view model no
+		/// longer keeps this adapter, its rows and its context.
+		/// </summary>
+		public void Release()
+		{
+			Vm.ChatItemsCollectionChanged -= ChatItemsCollectionChanged;
+			foreach (var holder in holders)
+			{
+				holder.Owner = null;
+			}
 		}
 
 		/// <summary>
@@ -147,7 +184,9 @@ namespace GalleNix.Droid
 					v = LayoutInflater.From(parent.Context).Inflate(Resource.Layout.message_image_me, parent, false);
 					break;
 			}
-			return new MessagesViewHolder(v, OnClick);
+			var holder = new MessagesViewHolder(v, OnClick);
+			holders.Add(holder);
+			return holder;
 		}
 
 		int gcCounter = 0;
@@ -205,9 +244,8 @@ namespace GalleNix.Droid
 				mkesFromViewHolder.TimestampTextView.LayoutParameters = lp;
 			}
 
-			// This handler is added on every bind and never removed, so a recycled holder can keep
-			// receiving timestamp changes from earlier items.
-			Vm.ChatItems[position].PropertyChanged += mkesFromViewHolder.SomethingChangedInMessage;
+			// A recycled holder stops following its earlier item's timestamp changes.
+			mkesFromViewHolder.Owner = Vm.ChatItems[position];
 			if (mkesFromViewHolder.ImageView != null)
 			{
 				gcCounter++;

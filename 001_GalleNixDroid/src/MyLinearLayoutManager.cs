@@ -81,15 +81,14 @@ namespace GalleNix.Droid
 
 		/// <summary>
 		/// Measures one item including margins into measuredDimension and returns the view to the
-		/// recycler. With no attached children it returns early and leaves the array unchanged, so
-		/// the caller adds the previous values again.
+		/// recycler. The item is measured also before any child is attached, on the first pass.
 		/// </summary>
 		private void measureScrapChild(RecyclerView.Recycler recycler, int position, int widthSpec,
 									 int heightSpec, int[] measuredDimension)
 		{
 
 
-			if (ChildCount == 0)
+			if (ItemCount == 0)
 				return;
 
 			View view = recycler.GetViewForPosition(position);

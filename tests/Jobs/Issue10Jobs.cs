@@ -50,10 +50,10 @@ namespace Tests.Jobs
             return phone.Run("tap save_btn");
         }
 
-        static string Unique(string text) { return text + "-" + Guid.NewGuid().ToString("N").Substring(0, 6); }
+        internal static string Unique(string text) { return text + "-" + Guid.NewGuid().ToString("N").Substring(0, 6); }
 
         /// <summary>Polls the screen (wait 300) until it holds what, for up to 15 s.</summary>
-        static string WaitFor(Phone phone, string what)
+        internal static string WaitFor(Phone phone, string what)
         {
             var s = phone.Run("show");
             for (var i = 0; i < 50 && !s.Contains(what); i++) s = phone.Run("wait 300");
@@ -62,7 +62,7 @@ namespace Tests.Jobs
         }
 
         /// <summary>ChatActivity with the conversation of name (email) open: taps its row when another one is open.</summary>
-        static string Chat(Phone phone, string name, string email)
+        internal static string Chat(Phone phone, string name, string email)
         {
             var s = phone.Run("show");
             for (var i = 0; i < 3 && !s.StartsWith("ChatActivity \""); i++) s = phone.Run("back");
@@ -72,7 +72,7 @@ namespace Tests.Jobs
         }
 
         /// <summary>1-based place of the first line with text among the screen's lines with id.</summary>
-        static int Index(string screen, string id, string text)
+        internal static int Index(string screen, string id, string text)
         {
             return screen.Split('\n').Where(l => l.Contains(id)).ToList().FindIndex(l => l.Contains(text)) + 1;
         }
@@ -87,7 +87,7 @@ namespace Tests.Jobs
             return s;
         }
 
-        static string Send(Phone phone, string text)
+        internal static string Send(Phone phone, string text)
         {
             Mode(phone, "text");
             phone.Run("type chatEditText " + text);

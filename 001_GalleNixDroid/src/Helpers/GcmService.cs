@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Android.App;
 using Android.Content;
 using Android.Graphics;
@@ -168,6 +169,12 @@ namespace GalleNix.Droid.Helpers
     public class GcmServiceConnection : Java.Lang.Object, IServiceConnection
     {
         ChatActivity activity;
+
+        /// <summary>
+        /// Completes when the service is connected, which happens only after BindService returns.
+        /// </summary>
+        public readonly TaskCompletionSource<bool> Connected = new TaskCompletionSource<bool>();
+
         public GcmServiceConnection(ChatActivity activity)
         {
             this.activity = activity;
@@ -185,6 +192,7 @@ namespace GalleNix.Droid.Helpers
                 var binder = (GcmService.GcmServiceBinder)service;
                 activity.Binder = binder;
                 activity.IsBound = true;
+                Connected.TrySetResult(true);
             }
         }
         public void OnServiceDisconnected(ComponentName name)

@@ -40,14 +40,16 @@ namespace GalleNix.Droid.Services
                 if (cursor.MoveToFirst())
                 {
                     var pictures = new ObservableCollection<Picture>();
-                    // Column 1 is read by index over a projection of all columns.
-                    var pictureFirst = cursor.GetString(1);
+                    // The projection is all columns, in no fixed order, so the path column is
+                    // looked up by name.
+                    var dataColumn = cursor.GetColumnIndex(MediaStore.Images.Media.InterfaceConsts.Data);
+                    var pictureFirst = cursor.GetString(dataColumn);
                     pictures.Add(new Picture(pictureFirst));
-                    // Stops at cursor position 500, so at most 500 pictures are returned; maxCount
-                    // is ignored.
-                    while (cursor.MoveToNext() && cursor.Position < 500)
+                    // Stops at cursor position maxCount, so at most maxCount pictures are returned
+                    // (the first one always).
+                    while (cursor.MoveToNext() && cursor.Position < maxCount)
                     {
-                        pictures.Add(new Picture(cursor.GetString(1)));
+                        pictures.Add(new Picture(cursor.GetString(dataColumn)));
                     }
 
                     return Task.FromResult(pictures);
@@ -135,23 +137,29 @@ namespace GalleNix.Droid.Services
             }
 
             string filePath = Path.Combine(directory.AbsolutePath, "zennevo", imageName);
-            // OpenOrCreate does not truncate, so a shorter image over an existing name leaves
-            // stale trailing bytes.
-            var filestr = new FileStream(filePath, FileMode.OpenOrCreate);
-            // Rewinds the stream, because the bounds decode consumed it.
-            streamfile.Seek(0, System.IO.SeekOrigin.Begin);
-            await streamfile.CopyToAsync(filestr);
-            filestr.Flush();
-            filestr.Close();
-            streamfile.Close();
+            // Create truncates an existing file of the same name, so no stale trailing bytes stay.
+            var filestr = new FileStream(filePath, FileMode.Create);
+            try
+            {
+                // Rewinds the stream, because the bounds decode consumed it.
+                streamfile.Seek(0, System.IO.SeekOrigin.Begin);
+                await streamfile.CopyToAsync(filestr);
+                filestr.Flush();
+            }
+            finally
+            {
+                // Both streams are closed even when the copy fails.
+                filestr.Close();
+                streamfile.Close();
+            }
 
 
             // Set variables to storage image on device folder
             var contentValues = new ContentValues();
             contentValues.Put(MediaStore.Images.Media.InterfaceConsts.Data, filePath);
             contentValues.Put(MediaStore.Images.Media.InterfaceConsts.DateTaken, Java.Lang.JavaSystem.CurrentTimeMillis());
-            // Recorded as JPEG whatever the real type found above.
-            contentValues.Put(MediaStore.Images.Media.InterfaceConsts.MimeType, "image/jpeg");
+            // Recorded with the real type found above.
+            contentValues.Put(MediaStore.Images.Media.InterfaceConsts.MimeType, mimeType);
             contentValues.Put(MediaStore.Images.Media.InterfaceConsts.Orientation, degrees);
 
 

@@ -69,14 +69,14 @@ namespace GalleNix.Droid.Services
         }
 
         /// <summary>
-        /// The file is opened rather than replaced, so the data is written from the start over
-        /// whatever the file already holds.
+        /// The file is replaced, so it holds only the data afterwards, also over a longer earlier
+        /// content.
         /// </summary>
         public async Task<bool> WriteByteArrayAsync(byte[] data, string folderName, string fileName)
         {
             try
             {
-                IFile image = await GetFileAsync(folderName, fileName);
+                IFile image = await CreateFileAsync(folderName, fileName);
                 using (Stream stream = await image.OpenAsync(FileAccess.ReadAndWrite))
                 using (var writer = new BinaryWriter(stream))
                 {

@@ -123,8 +123,9 @@ namespace GalleNix.Services
             try
             {
                 // Set before Stop so the Closed handler that Stop triggers skips reconnecting and
-                // resets the flag.
-                _stopCalled = true;
+                // resets the flag; a connection that is not started raises no Closed, so it stays
+                // unset then.
+                _stopCalled = _hubConnection.State != ConnectionState.Disconnected;
                 _hubConnection.Stop(TimeSpan.FromSeconds(0.5));
             }
             catch (Exception)
