@@ -66,6 +66,7 @@ namespace GalleNix.Droid
 					var borderColor = a.GetColor(7, (int)Color.Black);
 					borderDrawable.setBottomBorder(borderWidth, borderColor);
 				}
+				a.Recycle();
 			}
 			{
 				// Grab the background, and set it as ours.

@@ -186,6 +186,7 @@ namespace Android.Content.Res
         string At(int i) => i < values.Length ? AppRes.Resolve(values[i]) : null;
         public float GetDimension(int index, float defValue) => At(index) is string s ? AppRes.Dimension(s) : defValue;
         public Android.Graphics.Color GetColor(int index, int defValue) => new Android.Graphics.Color(At(index) is string s ? AppRes.ParseColor(s) : defValue);
+        public void Recycle() { }
     }
     public class AssetManager : Java.Lang.Object
     {
