@@ -381,7 +381,7 @@ namespace GalleNix.Droid
                     try
                     {
                         var blockedSvc = ServiceLocator.Current.GetInstance<IBlockedContactsService>();
-                        blockedSvc.GetBlockedContactsAsync();
+                        await blockedSvc.GetBlockedContactsAsync();
 
                     }
                     catch (Exception ex)
@@ -508,8 +508,11 @@ namespace GalleNix.Droid
                 string senderemail = intent.Extras.GetString("sender");
 
 
-                if (i == 999 && IsBound)
+                if (i == 999)
                 {
+                    // As in OnStart, the service connection is waited for; a stopped screen is
+                    // unbound until it starts again.
+                    await gcmServiceConnection.Connected.Task;
                     Binder.GetGcmService().Clear();
 
                     if (!string.IsNullOrWhiteSpace(senderemail) && crvfrag != null)

@@ -5,7 +5,7 @@ using static Tests.Jobs.Issue10Jobs;
 
 namespace Tests.Jobs
 {
-    /// <summary>Issues 16 to 19 on two phones: all received's long-press delete, a push that starts the chat screen.</summary>
+    /// <summary>Issues 16 to 19 on two phones: all received's long-press delete, a push that starts or restarts the chat screen.</summary>
     public class Issue16to19ChatJobs : IClassFixture<Issue10Pair>
     {
         readonly Issue10Pair p;
@@ -45,6 +45,15 @@ namespace Tests.Jobs
             B.Run("push sender=" + p.EmailA + " msg=Anna: first");
             Assert.Contains("(" + p.EmailA + ")\"", B.Run("notification 1"));
             Assert.Contains("(1 new message)", B.Run("push sender=" + p.EmailA + " msg=Anna: second"));
+        }
+
+        [Fact]
+        public void Push_TappedWhileTheChatScreenIsStopped_ClearsHistory()
+        {
+            A.Run("menu action_all_received");
+            A.Run("push sender=" + p.EmailB + " msg=Bob: first");
+            Assert.StartsWith("ChatActivity", A.Run("notification 1"));
+            Assert.Contains("(1 new message)", A.Run("push sender=" + p.EmailB + " msg=Bob: second"));
         }
     }
 }
