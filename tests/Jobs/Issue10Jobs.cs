@@ -123,8 +123,11 @@ namespace Tests.Jobs
             A.Run("type chatEditText");
             Assert.Equal(before, Count(A.Run("tap chatSendButton"), "CDRecyclerView"));
             var text = Unique("Hello");
+            // Offline, the message stays pending until the network is back.
+            A.Run("network off");
             Assert.Contains("#timestamp \"Pending\"", Newest(Send(A, text)));
-            Assert.Matches("#messageTextView \"" + text + "\"\\s+TextView #timestamp \"Sent \\d\\d?:\\d\\d", Newest(WaitFor(A, "\"Sent ")));
+            A.Run("network on");
+            Assert.Matches("#messageTextView \"" + text + "\"\\s+TextView #timestamp \"Sent \\d\\d?:\\d\\d", Newest(WaitFor(A, "#messageTextView \"" + text + "\"\n        TextView #timestamp \"Sent ")));
             var longText = Unique("L") + new string('x', 1500 - 9);
             Send(A, longText);
             Assert.Contains("...(1024 chars)\"", Newest(WaitFor(B, longText.Substring(0, 20))));
@@ -160,10 +163,13 @@ namespace Tests.Jobs
         {
             SetSetting(B, "savePictures", true);
             int thumbs = Files(p.DirB, "files/thumbnails"), saved = Files(p.DirB, "sdcard/Pictures/zennevo"), count = Count(B.Run("show"), "CDRecyclerView");
+            A.Run("network off");
             Assert.Contains("#timestamp \"Pending\"", Newest(A.Run("drag " + Gallery(A, "big.png") + " CDRecyclerView")));
-            WaitFor(A, "\"Sent ");
+            A.Run("network on");
             Assert.Contains("ImageView #img_message", Newest(WaitFor(B, "#CDRecyclerView (" + (count + 1) + " ")));
             Assert.Equal(thumbs + 1, Files(p.DirB, "files/thumbnails"));
+            // The copy in Pictures is written after the row shows.
+            for (var i = 0; i < 50 && Files(p.DirB, "sdcard/Pictures/zennevo") == saved; i++) B.Run("wait 300");
             Assert.Equal(saved + 1, Files(p.DirB, "sdcard/Pictures/zennevo"));
             var newest = new DirectoryInfo(Path.Combine(p.DirB, "files/thumbnails")).GetFiles().OrderBy(f => f.LastWriteTimeUtc).Last();
             using (var bitmap = SKBitmap.Decode(newest.FullName)) Assert.Equal(800, Math.Max(bitmap.Width, bitmap.Height));
@@ -211,7 +217,9 @@ namespace Tests.Jobs
             Send(B, keep);
             Send(B, drop);
             WaitFor(A, drop);
-            var s = A.Run("menu action_all_received");
+            WaitFor(A, "#contactNameTextView \"Bob\"");
+            A.Run("menu action_all_received");
+            var s = WaitFor(A, drop);
             Assert.Matches("#feedback_edit_text_feedback \"" + drop + "\"\\s+LinearLayout #llContact\\s+ImageView.*\\s+TextView #feedback_edit_text_contact \"Bob\"", s);
             Assert.Contains("dialog \"Delete\"", A.Run("longtap feedback_edit_text_feedback:" + Index(s, "#feedback_edit_text_feedback", drop)));
             Assert.DoesNotContain(drop, A.Run("answer YES"));

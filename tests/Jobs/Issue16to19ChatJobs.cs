@@ -26,7 +26,8 @@ namespace Tests.Jobs
             Send(B, pressed);
             Send(B, newer);
             WaitFor(A, newer);
-            var s = A.Run("menu action_all_received");
+            A.Run("menu action_all_received");
+            var s = WaitFor(A, pressed);
             Assert.Contains("dialog \"Delete\"", A.Run("longtap feedback_edit_text_feedback:" + Index(s, "#feedback_edit_text_feedback", pressed)));
             Send(B, late);
             WaitFor(A, late);

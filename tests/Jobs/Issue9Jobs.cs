@@ -121,7 +121,8 @@ namespace Tests.Jobs
             var me = Regex.Match(File.ReadAllText(Path.Combine(dir, "shared_prefs", "GalleNix.Droid_preferences.json")), "\"username\":\"([^\"]+)\"").Groups[1].Value;
             phone.Run("menu add_email");
             phone.Run("answer OK");
-            Assert.Contains("#crvview (0 items)", phone.Run("menu block_email"));
+            phone.Run("menu block_email");
+            Issue10Jobs.WaitFor(phone, "#crvview (0 items)");
             Assert.Contains("dora@ex.test", ((CommunicationListMessage<string>)TestServer.Shared.Store.Blocked(me)).Item);
             Assert.Contains("#nameActual \"Dora\"", phone.Run("menu blocked_contacts"));
             Assert.Contains("dialog \"Unblock\"", phone.Run("tap nameActual"));
