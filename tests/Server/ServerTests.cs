@@ -45,6 +45,7 @@ namespace Tests.Server
         /// <summary>Signs up a new account by e-mail code; the returned service holds its token.</summary>
         public static async Task<CommunicationService> SignUpAsync(string email, ITokenStorage tokens = null)
         {
+            Assert.NotNull(Shared);
             var service = new CommunicationService(tokens ?? new MemoryTokenStorage());
             Assert.True((await service.RegisterAsyncV4(email, "")).Success);
             Assert.True((await service.ConfirmRegistrationSecurityCodeAsyncV2(email, null, LastCode(email))).Success);
