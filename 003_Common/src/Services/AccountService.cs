@@ -214,15 +214,15 @@ namespace Common.Services
             try
             {
                 //Check ob PW mind 1 Zahl und 1 Buchstaben enthält!
-                bool b = Regex.IsMatch(strIn, @"^((?=.*\d)(?=.*[A-Za-z]))");
-                if (b)
+                bool hasDigitAndLetter = Regex.IsMatch(strIn, @"^((?=.*\d)(?=.*[A-Za-z]))");
+                if (hasDigitAndLetter)
                 {
                     //Max und Min Länge muss eingehalten werden!
                     if (strIn.Length < 8 || strIn.Length > 16)
                     {
                         return false;
                     }
-                    return b;
+                    return hasDigitAndLetter;
                 }
                 return false;
             }
@@ -267,12 +267,12 @@ namespace Common.Services
         }
 
         public async Task<CommunicationMessageBase> ConfirmRegistrationCodeAsyncV2(string sessionEmail, string myName,
-            string text)
+            string code)
         {
             try
             {
                 var result =
-                    await _serverApi.ConfirmRegistrationSecurityCodeAsyncV2(sessionEmail, myName, text);
+                    await _serverApi.ConfirmRegistrationSecurityCodeAsyncV2(sessionEmail, myName, code);
 
                 if (result.Success)
                 {

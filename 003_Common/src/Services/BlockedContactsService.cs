@@ -113,7 +113,7 @@ namespace Common.Services
                     }
                     // The item is converted to Contact and wrapped again in a new ContactListItem
                     // before being added.
-                    contactListItems.Add(new ContactListItem((Contact)clistitem));
+                    contactListItems.Add(new ContactListItem(clistitem));
                 }
             }
 

@@ -160,7 +160,7 @@ namespace Common.Services
             var profile = await GetMyProfileAsync();
             if (profile == null)
                 return null;
-            var wcfAccount = await _commService.ReadProfilesAsync(new CommunicationListMessage<ProfileModel>
+            var response = await _commService.ReadProfilesAsync(new CommunicationListMessage<ProfileModel>
             {
                 Item = new List<ProfileModel>
                 {
@@ -171,9 +171,9 @@ namespace Common.Services
                 }
             });
 
-            if (wcfAccount.Success)
+            if (response.Success)
             {
-                var serverAccount = wcfAccount.Item.FirstOrDefault();
+                var serverAccount = response.Item.FirstOrDefault();
                 if (serverAccount != null)
                 {
                     _myProfile.Name = serverAccount.Name;

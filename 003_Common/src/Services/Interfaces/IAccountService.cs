@@ -37,6 +37,6 @@ namespace Common.Services.Interfaces
 
         Task<CommunicationMessageBase> RegisterAsyncV4(string email, string password);
 
-        Task<CommunicationMessageBase> ConfirmRegistrationCodeAsyncV2(string sessionEmail, string myName, string text);
+        Task<CommunicationMessageBase> ConfirmRegistrationCodeAsyncV2(string sessionEmail, string myName, string code);
     }
 }
