@@ -132,7 +132,7 @@ namespace Common.Services
                             // The device thumbnail is copied at size 180. The contact is inserted
                             // only if the copy succeeds; otherwise the method returns null without
                             // inserting.
-                            if (await _fileService.CopyThumbnailAsync(imageStream, "contacts", imageName, 180))
+                            if (await _fileService.CopyThumbnailAsync(imageStream, "contacts", imageName, ClientSettings.ContactThumbnailSize))
                             {
                                 await _sqliteService.InsertContact(newContact, currentAccountEmail);
                                 if (newContact.Id == 0)
@@ -210,7 +210,7 @@ namespace Common.Services
                     {
                         var imageName = Guid.NewGuid().ToString();
                         newContact.ImageName = imageName;
-                        if (await _fileService.CopyThumbnailAsync(contact.Thumbnail, "contacts", imageName, 180))
+                        if (await _fileService.CopyThumbnailAsync(contact.Thumbnail, "contacts", imageName, ClientSettings.ContactThumbnailSize))
                         {
                             await _sqliteService.InsertContact(newContact, currentAccountEmail);
                             if (newContact.Id != 0)
@@ -706,10 +706,10 @@ namespace Common.Services
 
         private async Task<ProfileModel> GetServerAccount(string email, CancellationToken cancellationToken)
         {
-            var m = new CommunicationListMessage<ProfileModel>();
-            m.Item = new List<ProfileModel>();
-            m.Item.Add(new ProfileModel { Email = email });
-            var response = await _server.ReadProfilesAsync(m, cancellationToken);
+            var request = new CommunicationListMessage<ProfileModel>();
+            request.Item = new List<ProfileModel>();
+            request.Item.Add(new ProfileModel { Email = email });
+            var response = await _server.ReadProfilesAsync(request, cancellationToken);
             if (response.Success && response.Item != null)
             {
                 return response.Item.FirstOrDefault(a => a.Email == email);
@@ -994,19 +994,17 @@ namespace Common.Services
 
         private async Task UpdateAllProfilesAsync(string currentAccountEmail, CancellationToken token)
         {
-            var contacts = await _sqliteService.GetMyNotBlockedContacts();
-
-            var updateContacts = contacts as IList<Contact>;
+            var updateContacts = await _sqliteService.GetMyNotBlockedContacts();
             if (updateContacts.Any())
             {
-                var m = new CommunicationListMessage<ProfileModel>();
-                m.Item = new List<ProfileModel>();
+                var request = new CommunicationListMessage<ProfileModel>();
+                request.Item = new List<ProfileModel>();
                 foreach (var contact in updateContacts)
                 {
                     // Each email is requested only once, even if several local contacts share it.
-                    if (m.Item.All(a => a.Email != contact.Email))
+                    if (request.Item.All(a => a.Email != contact.Email))
                     {
-                        m.Item.Add(new ProfileModel
+                        request.Item.Add(new ProfileModel
                         {
                             Email = contact.Email,
                             ServerTimestamp = contact.ServerTimeStamp
@@ -1015,12 +1013,12 @@ namespace Common.Services
                 }
 
                 // Nothing to ask for, so no request is made.
-                if (!m.Item.Any())
+                if (!request.Item.Any())
                 {
                     return;
                 }
 
-                var response = await _server.ReadProfilesAsync(m, token);
+                var response = await _server.ReadProfilesAsync(request, token);
                 if (response.Success)
                 {
                     var updateContactsList = new List<ContactListItem>();
@@ -1113,8 +1111,8 @@ namespace Common.Services
                         continue;
                     }
 
-                    var serverTimeStamp = await _server.GetProfileTimestampAsync(cancellationToken);
-                    if (serverTimeStamp != null && serverTimeStamp.Success && serverTimeStamp.Item > profile.ServerTimeStamp)
+                    var timestampResponse = await _server.GetProfileTimestampAsync(cancellationToken);
+                    if (timestampResponse != null && timestampResponse.Success && timestampResponse.Item > profile.ServerTimeStamp)
                     {
                         var serverProfile = await GetServerAccount(profile.Email, cancellationToken);
                         if (serverProfile != null)
