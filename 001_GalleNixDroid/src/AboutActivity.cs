@@ -50,7 +50,7 @@ namespace GalleNix.Droid
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 
             //let the window draw the system bar backgrounds
-            if ((int) Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= Build.VERSION_CODES.Lollipop)
             {
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
             }

@@ -38,7 +38,7 @@ namespace GalleNix.Droid
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 
             // Necessary for API level 21 or higher.
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= Build.VERSION_CODES.Lollipop)
                 this.Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
 
             // Get our progress bar

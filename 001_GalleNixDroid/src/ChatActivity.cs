@@ -164,7 +164,7 @@ namespace GalleNix.Droid
 
             SetContentView(Resource.Layout.activity_chat);
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= Build.VERSION_CODES.Lollipop)
             {
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
             }

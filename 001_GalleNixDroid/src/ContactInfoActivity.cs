@@ -54,7 +54,7 @@ namespace GalleNix.Droid
 
             SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= Build.VERSION_CODES.Lollipop)
             {
                 Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
             }

@@ -35,7 +35,7 @@ namespace GalleNix.Droid
             this.SetSupportActionBar(toolbar);
             this.SupportActionBar.SetDisplayHomeAsUpEnabled(true);
             // API 21 and later: lets the window draw behind the system bars.
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= Build.VERSION_CODES.Lollipop)
             {
                 this.Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
             }

@@ -70,7 +70,7 @@ namespace GalleNix.Droid
       SetSupportActionBar(toolbar);
       SupportActionBar.SetDisplayHomeAsUpEnabled(true);
 
-      if ((int)Build.VERSION.SdkInt >= 21)
+      if (Build.VERSION.SdkInt >= Build.VERSION_CODES.Lollipop)
       {
         Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
       }
