@@ -265,7 +265,7 @@ namespace GalleNix.Droid
 				Picasso.With(context)
 				   .Load("file:" + Vm.ChatItems[position].ImagePath)
 				   .Resize(displayHeight, 0)
-				   .Error(2130837632)
+				   .Error(Resource.Drawable.broken)
 				   .Into(mkesFromViewHolder.ImageView);
 			}
 		}

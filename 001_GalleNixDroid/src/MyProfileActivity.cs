@@ -190,8 +190,7 @@ namespace GalleNix.Droid
 
     public override bool OnOptionsItemSelected(IMenuItem item)
     {
-      // 16908332 is android.R.id.home, the Up button.
-      if (item.ItemId == 16908332) //android.R.id.home)
+      if (item.ItemId == Android.Resource.Id.Home)
       {
         //analytics:
         if (_nameChanged)

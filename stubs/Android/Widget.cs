@@ -121,7 +121,7 @@ namespace Android
     public static class Resource
     {
         public static class Id { public const int Home = 16908332, Content = 16908290; }
-        public static class Drawable { public const int IcMenuRevert = 17301580, IcMenuCloseClearCancel = 17301560; }
+        public static class Drawable { public const int IcMenuRevert = 17301580, IcMenuCloseClearCancel = 17301560, SymActionEmail = 17301647; }
         public static class Style { public const int TextAppearanceLarge = 16973890, TextAppearanceMedium = 16973892; }
         public static class Color { public const int Black = 17170444; }
     }

@@ -111,7 +111,7 @@ namespace GalleNix.Droid.Helpers
                 .SetContentTitle(title)
                 .SetPriority(((int)NotificationPriority.Default))
                 .SetShowWhen(true)
-                .SetSmallIcon(17301647)
+                .SetSmallIcon(Android.Resource.Drawable.SymActionEmail)
                 .SetContentText(desc)
                 .SetLights(new Android.Graphics.Color(0, 0, 255), 500, 500)
                 .SetVibrate(new long[] { 100, 250, 100, 250, 100, 250 })
