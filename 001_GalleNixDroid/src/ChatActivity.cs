@@ -83,8 +83,8 @@ namespace GalleNix.Droid
         {
             ChatActivity parent;
 
-            public LayoutListener(ChatActivity view){
-                this.parent = view;
+            public LayoutListener(ChatActivity parent){
+                this.parent = parent;
             }
 
             public void OnGlobalLayout()
@@ -225,7 +225,7 @@ namespace GalleNix.Droid
 
             }                        
 
-            crvfrag = (ContactsRecyclerViewFragment)FragmentManager.FindFragmentById<ContactsRecyclerViewFragment>(Resource.Id.crvview);
+            crvfrag = FragmentManager.FindFragmentById<ContactsRecyclerViewFragment>(Resource.Id.crvview);
             var adapter = crvfrag.adapter;                                                
             adapter.FilterForceCleared += ContactsAdapter_FilterForceCleared;
             ((adapter.Filter) as CustomFilter).FilterResetted += Filter_FilterResetted;
@@ -472,11 +472,11 @@ namespace GalleNix.Droid
 
             if (Intent != null && Intent.Extras != null)
             {
-                int i = Intent.Extras.GetInt("requestCode", 0);
+                int requestCode = Intent.Extras.GetInt("requestCode", 0);
 
                 string senderemail = Intent.Extras.GetString("sender");
 
-                if (i == 999)
+                if (requestCode == 999)
                 {
                     // The binding above completes only after BindService returns, so it is waited
                     // for; the request code is then taken off, so a later start of this screen does
@@ -503,12 +503,12 @@ namespace GalleNix.Droid
 
             if (intent.Extras != null)
             {
-                int i = intent.Extras.GetInt("requestCode", 0);                
+                int requestCode = intent.Extras.GetInt("requestCode", 0);                
 
                 string senderemail = intent.Extras.GetString("sender");
 
 
-                if (i == 999)
+                if (requestCode == 999)
                 {
                     // As in OnStart, the service connection is waited for; a stopped screen is
                     // unbound until it starts again.
@@ -549,7 +549,7 @@ namespace GalleNix.Droid
         protected override async void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent data)
         {
             serviceConnection.BillingHandler.HandleActivityResult(requestCode, resultCode, data);
-            if (requestCode == 101 && (int)resultCode == -1)
+            if (requestCode == 101 && resultCode == Result.Ok)
             {
                 if (data == null || data.Data == null)
                 {
@@ -751,8 +751,8 @@ namespace GalleNix.Droid
                     _accountService.Logout();                    
                     GcmClient.SetRegisteredOnServer(this, false);                    
                     FinishAffinity();    
-                    var inte = new Intent(this, typeof(GetStartedActivity));
-                    StartActivity(inte);
+                    var intent = new Intent(this, typeof(GetStartedActivity));
+                    StartActivity(intent);
                     FlurryAgent.LogEvent("LOGOUT");
                     return true;
                 case Resource.Id.about:                    
@@ -801,12 +801,12 @@ namespace GalleNix.Droid
 
         }
 
-        private void ResetFilterAndHideKeyboard(View window)
+        private void ResetFilterAndHideKeyboard(View view)
         {
             crvfrag.adapter.Filter.InvokeFilter(string.Empty);
             InputMethodManager imm = (InputMethodManager)GetSystemService(
                             Context.InputMethodService);
-            imm.HideSoftInputFromWindow(window.WindowToken, 0);
+            imm.HideSoftInputFromWindow(view.WindowToken, HideSoftInputFlags.None);
         }        
 
         public void ClearFilterView(int position){
@@ -837,8 +837,8 @@ namespace GalleNix.Droid
                     }                   
                     if (Vm.SelectedContact != null && chatItem.ContactId == Vm.SelectedContact.Id)
                     {
-                        var adapter = FindViewById<Android.Support.V7.Widget.RecyclerView>(Resource.Id.CDRecyclerView);
-                        adapter.ScrollToPosition(0);
+                        var recyclerView = FindViewById<Android.Support.V7.Widget.RecyclerView>(Resource.Id.CDRecyclerView);
+                        recyclerView.ScrollToPosition(0);
                     }
                 });
         }
@@ -860,8 +860,8 @@ namespace GalleNix.Droid
             //below reaction applies only to single contact selected
 
             Vm.WorkingOnIt = true;
-            var d = (Android.Content.ClipData.Item)e.Event.ClipData.GetItemAt(0);
-            var dragData = d.Text;
+            var clipItem = e.Event.ClipData.GetItemAt(0);
+            var dragData = clipItem.Text;
             var picture = new Picture(dragData);                    
             
             if (dragData.Contains("file:///android_asset/"))
