@@ -220,7 +220,7 @@ namespace GalleNix.Droid
 			}
 		}
 
-		public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup viewGroup, int position)
+		public override RecyclerView.ViewHolder OnCreateViewHolder(ViewGroup viewGroup, int viewType)
 		{
 			var holder = new ContactViewHolder(LayoutInflater.From(viewGroup.Context).Inflate(Resource.Layout.contact, viewGroup, false), ContactItemClicked);
 			holders.Add(holder);

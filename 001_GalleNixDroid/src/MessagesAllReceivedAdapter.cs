@@ -52,7 +52,7 @@ namespace GalleNix.Droid
 
         public class AllReceivedMessagesViewHolder : RecyclerView.ViewHolder
         {
-            private static int ccc;
+            private static int holderCount;
 
             TextView messageTextView;
             public TextView MessageTextView { get { return messageTextView; } }
@@ -70,7 +70,7 @@ namespace GalleNix.Droid
             public LinearLayout ContactLL { get { return contactLL; } }
 
 
-            public AllReceivedMessagesViewHolder(View v, Action<int> ClickListener, Action<int> ContactClickListener)
+            public AllReceivedMessagesViewHolder(View v, Action<int> LongClickListener, Action<int> ContactClickListener)
                 : base(v)
             {
                 messageTextView = v.FindViewById<TextView>(Resource.Id.feedback_edit_text_feedback);
@@ -83,11 +83,11 @@ namespace GalleNix.Droid
                 // with both only wires the text.
                 if (messageTextView != null)
                 {
-                    messageTextView.LongClick += (sender, e) => ClickListener(base.AdapterPosition);
+                    messageTextView.LongClick += (sender, e) => LongClickListener(base.AdapterPosition);
                 }
                 else if (messageImageView != null)
                 {
-                    messageImageView.LongClick += (sender, e) => ClickListener(base.AdapterPosition);
+                    messageImageView.LongClick += (sender, e) => LongClickListener(base.AdapterPosition);
                 }
 
                 if (contactLL != null)
@@ -95,7 +95,7 @@ namespace GalleNix.Droid
                     contactLL.Click += (sender, e) => ContactClickListener(base.AdapterPosition);
                 }
 
-                Log.Debug("VHPPP!!!", "ctor" + (ccc++));
+                Log.Debug("VHPPP!!!", "ctor" + (holderCount++));
 
             }
         }

@@ -37,7 +37,7 @@ namespace GalleNix.Droid
 			/// <summary>
 			/// Counts holder constructions across all instances, for the debug log only.
 			/// </summary>
-			static int ccc;
+			static int holderCount;
 			public TextView MessageTextView
 			{
 				get { return messageTextView; }
@@ -102,7 +102,7 @@ namespace GalleNix.Droid
 				{
 					messageTextView.Click += (sender, e) => ClickListener();
 				}
-				Log.Debug("VH!!!", "ctor" + ccc++);
+				Log.Debug("VH!!!", "ctor" + holderCount++);
 
 			}
 
@@ -207,24 +207,24 @@ namespace GalleNix.Droid
 		public override void OnBindViewHolder(RecyclerView.ViewHolder holder, int position)
 		{
 			Log.Debug("BIND IT", "binded");
-			var mkesFromViewHolder = holder as MessagesViewHolder;
+			var vh = holder as MessagesViewHolder;
 
-			if (mkesFromViewHolder.MessageTextView != null)
+			if (vh.MessageTextView != null)
 			{
-				mkesFromViewHolder.MessageTextView.Text = Vm.ChatItems[position].Message;
+				vh.MessageTextView.Text = Vm.ChatItems[position].Message;
 				if (_fullscreenMode)
 				{
-					mkesFromViewHolder.MessageTextView.SetTextAppearance(context, Android.Resource.Style.TextAppearanceLarge);
-					mkesFromViewHolder.MessageTextView.SetTextColor(context.Resources.GetColor(Resource.Color.whiteTransparent));
+					vh.MessageTextView.SetTextAppearance(context, Android.Resource.Style.TextAppearanceLarge);
+					vh.MessageTextView.SetTextColor(context.Resources.GetColor(Resource.Color.whiteTransparent));
 				}
 			}
-			mkesFromViewHolder.TimestampTextView.Text = Vm.ChatItems[position].Timestamp;
+			vh.TimestampTextView.Text = Vm.ChatItems[position].Timestamp;
 
 			if ((Vm.ChatItems[position]).ChatItemType == ChatItemType.Image)
 			{
 				LinearLayout.LayoutParams lp = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.WrapContent, LinearLayout.LayoutParams.WrapContent);
 				lp.Gravity = GravityFlags.Left;
-				mkesFromViewHolder.TimestampTextView.LayoutParameters = lp;
+				vh.TimestampTextView.LayoutParameters = lp;
 			}
 			else if ((Vm.ChatItems[position]).ChatItemType == ChatItemType.TextMessage)
 			{
@@ -234,19 +234,19 @@ namespace GalleNix.Droid
 				{
 					lp.AddRule(LayoutRules.AlignParentBottom);
 				}
-				mkesFromViewHolder.TimestampTextView.LayoutParameters = lp;
+				vh.TimestampTextView.LayoutParameters = lp;
 
 			}
 			else
 			{
 				LinearLayout.LayoutParams lp = new LinearLayout.LayoutParams(LinearLayout.LayoutParams.WrapContent, LinearLayout.LayoutParams.WrapContent);
 				lp.Gravity = GravityFlags.CenterHorizontal;
-				mkesFromViewHolder.TimestampTextView.LayoutParameters = lp;
+				vh.TimestampTextView.LayoutParameters = lp;
 			}
 
 			// A recycled holder stops following its earlier item's timestamp changes.
-			mkesFromViewHolder.Owner = Vm.ChatItems[position];
-			if (mkesFromViewHolder.ImageView != null)
+			vh.Owner = Vm.ChatItems[position];
+			if (vh.ImageView != null)
 			{
 				gcCounter++;
 				// Forces a garbage collection once every 31 image binds.
@@ -258,15 +258,15 @@ namespace GalleNix.Droid
 
 				// Target width is half the screen height, capped at 400 px; e.g. a 1920 px tall
 				// screen gives 960, so 400. A height of 0 keeps the aspect ratio.
-				var displayHeight = context.Resources.DisplayMetrics.HeightPixels / 2;
-				displayHeight = System.Math.Min(displayHeight, 400);
+				var targetWidth = context.Resources.DisplayMetrics.HeightPixels / 2;
+				targetWidth = System.Math.Min(targetWidth, 400);
 
 				// The "file:" prefix makes ImagePath load as a local file URI.
 				Picasso.With(context)
 				   .Load("file:" + Vm.ChatItems[position].ImagePath)
-				   .Resize(displayHeight, 0)
+				   .Resize(targetWidth, 0)
 				   .Error(Resource.Drawable.broken)
-				   .Into(mkesFromViewHolder.ImageView);
+				   .Into(vh.ImageView);
 			}
 		}
 

@@ -424,9 +424,9 @@ namespace GalleNix.Droid
 					// entered name.
 					await App.Locator.Chat.PrepareProfileAsyncV1 (Vm.MyName);
 
-					Intent i = new Intent (this, typeof(ChatActivity));
-					i.PutExtra ("parameter", "registration");
-					this.StartActivity (i);
+					Intent intent = new Intent (this, typeof(ChatActivity));
+					intent.PutExtra ("parameter", "registration");
+					this.StartActivity (intent);
 
 					// Closes this activity and the ones below it in the task, so back from chat
 					// does not return to sign-up.
