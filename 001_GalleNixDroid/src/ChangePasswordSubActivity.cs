@@ -135,7 +135,7 @@ namespace GalleNix.Droid
 		{
 			var intent = new Android.Content.Intent();
 			Bundle b = new Bundle();
-			b.PutInt("Result", 5); // Result cancel
+			b.PutInt("Result", (int)CustomSubActivityResult.Canceled); // Result cancel
 			intent.PutExtras(b);
 
 			// Even a cancel returns Result.Ok; the caller has to read the "Result" extra to tell
@@ -154,7 +154,7 @@ namespace GalleNix.Droid
 			//Back button on actionbar
 			if (item.ItemId == Android.Resource.Id.Home)
 			{
-				b.PutInt("Result", 5); // Result cancel
+				b.PutInt("Result", (int)CustomSubActivityResult.Canceled); // Result cancel
 				intent.PutExtras(b);
 
 				SetResult(Android.App.Result.Ok, intent);
@@ -173,7 +173,7 @@ namespace GalleNix.Droid
 				{
 					if (t.Result.Success)
 					{
-						b.PutInt("Result", 1); // Result ok
+						b.PutInt("Result", (int)CustomSubActivityResult.CodeOk); // Result ok
 						// On success the new password is kept in MyTempCode on the login view
 						// model.
 						Vm.MyTempCode = _passwordField.Text;
@@ -184,7 +184,7 @@ namespace GalleNix.Droid
 					else
 					{
 
-						b.PutInt("Result", 6); // Result Problem
+						b.PutInt("Result", (int)CustomSubActivityResult.Exception); // Result Problem
 						intent.PutExtras(b);
 						Dialog.ShowError(_resources.GetString(t.Result.Error.ToString()), _resources.GetString(t.Result.StatusMessage), "Ok", null);
 						SetResult(Android.App.Result.Ok, intent);
@@ -206,17 +206,16 @@ namespace GalleNix.Droid
 		}
 
 		/// <summary>
-		/// Returns true when the fields block saving, which is the opposite of what the name
-		/// fieldsOk suggests.
+		/// Returns true when the fields block saving.
 		/// </summary>
 		private bool SetErrors()
 		{
-			bool fieldsOk = false;
+			bool hasErrors = false;
 			// If password is not valid, show an error.
 			if (!string.IsNullOrEmpty(_passwordField.Text) && !_accountService.IsValidPassword(_passwordField.Text))
 			{
 				_passwordField.Error = _resources.GetString("PasswordRequirementsText");
-				fieldsOk = true;
+				hasErrors = true;
 			}
 			else
 			{
@@ -228,7 +227,7 @@ namespace GalleNix.Droid
 			if (!string.IsNullOrEmpty(_passwordField.Text) && !string.IsNullOrEmpty(_confirmPasswordField.Text) && _passwordField.Text != _confirmPasswordField.Text)
 			{
 				_confirmPasswordField.Error = _resources.GetString("PasswordNoMatchText");
-				fieldsOk = true;
+				hasErrors = true;
 			}
 			else
 			{
@@ -238,10 +237,10 @@ namespace GalleNix.Droid
 			// Either field being empty blocks saving, but no error text is shown for that case.
 			if (string.IsNullOrEmpty(_passwordField.Text) || string.IsNullOrEmpty(_confirmPasswordField.Text))
 			{
-				fieldsOk = true;
+				hasErrors = true;
 			}
 
-			return fieldsOk;
+			return hasErrors;
 		}
 	}
 }

@@ -44,7 +44,7 @@ namespace GalleNix.Droid
         /// Send button layout captured at view creation so OnKeyboardClosed can restore it after
         /// the keyboard layout replaces it.
         /// </summary>
-        private ViewGroup.LayoutParams initalLayoutParams;
+        private ViewGroup.LayoutParams initialLayoutParams;
         private bool isKeyBoardOpened;
 
         private ImageButton buyButton;
@@ -92,7 +92,7 @@ namespace GalleNix.Droid
             fullScreenButton.Click += FullScreenButton_Click;
             // Must be read before any keyboard layout swap, otherwise the restored parameters
             // would be the compact ones.
-            initalLayoutParams = sendButton.LayoutParameters;
+            initialLayoutParams = sendButton.LayoutParameters;
             switchButton.Click += switchButton_Click;
             backToStartButton.Click += backToStartButton_Click;
 
@@ -142,13 +142,13 @@ namespace GalleNix.Droid
             this.isKeyBoardOpened = false;
 
             DisplayMetrics displayMetrics = chatRoot.Context.Resources.DisplayMetrics;
-            // Despite the name this is the smaller side in dp; at 600dp or more both sides are at
+            // The smaller side in dp; at 600dp or more both sides are at
             // least tablet sized.
-            int screenLargestSide = Math.Min(this.ConvertPixelsToDp(displayMetrics.WidthPixels), this.ConvertPixelsToDp(displayMetrics.HeightPixels));
+            int smallestWidth = Math.Min(this.ConvertPixelsToDp(displayMetrics.WidthPixels), this.ConvertPixelsToDp(displayMetrics.HeightPixels));
 
             // In landscape on small screens the top toolbar stays hidden to leave room for the
             // restored panel.
-            if (isInPortrait || screenLargestSide >= 600)
+            if (isInPortrait || smallestWidth >= 600)
             {
                 this.topToolbar.Visibility = ViewStates.Visible;
             }
@@ -159,7 +159,7 @@ namespace GalleNix.Droid
             // vertical padding.
             this.chatRoot.LayoutParameters.Height = this.convertDpToPixels(172);
             this.chatRoot.SetPadding(0, this.convertDpToPixels(16), 0, 0);
-            this.sendButton.LayoutParameters = this.initalLayoutParams;
+            this.sendButton.LayoutParameters = this.initialLayoutParams;
         }
 
         public int convertDpToPixels(float dp)
@@ -186,11 +186,11 @@ namespace GalleNix.Droid
             {
                 // SingleOrDefault throws if more than one contact is selected; with none selected
                 // nothing is sent.
-                var contatct = Vm.Contacts.SingleOrDefault(c => c.IsSelected);
+                var contact = Vm.Contacts.SingleOrDefault(c => c.IsSelected);
 
-                if (contatct != null)
+                if (contact != null)
                 {
-                    await Vm.AddNewChatItemAsync(contatct, editText.Text);
+                    await Vm.AddNewChatItemAsync(contact, editText.Text);
 
                     // The input is cleared only in compact keyboard mode; otherwise the sent text
                     // stays in the field.

@@ -67,9 +67,9 @@ namespace GalleNix.Droid
             _progressBar = view.FindViewById<ProgressBar>(Resource.Id.workingOnItIndicator);
             _codeField = view.FindViewById<com.rengwuxian.materialedittext.MaterialEditText>(Resource.Id.codeFormField);
 
-            var _userName = view.FindViewById<TextView>(Resource.Id.userFormField);
+            var userNameView = view.FindViewById<TextView>(Resource.Id.userFormField);
 
-            _userName.Text = Vm.MyEmail;
+            userNameView.Text = Vm.MyEmail;
 
             this.SetHasOptionsMenu(true);
 

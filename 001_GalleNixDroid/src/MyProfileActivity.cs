@@ -234,7 +234,7 @@ namespace GalleNix.Droid
         FlurryAgent.LogEvent("PROFILE_NAME_CHANGED");
       }
 
-      var contact = await Vm.SaveAsync();
+      await Vm.SaveAsync();
 
       base.OnBackPressed();
     }

@@ -215,7 +215,7 @@ namespace GalleNix.Droid
 
 			uiTransaction.SetTransition (FragmentTransit.FragmentOpen);
 			// Added with no back-stack name, unlike the register screen.
-			uiTransaction.Add(Android.Resource.Id.Content, dialog, "dialog").AddToBackStack((string)null).Commit();
+			uiTransaction.Add(Android.Resource.Id.Content, dialog, "dialog").AddToBackStack(null).Commit();
 		}
 
 		public async void onDialogPositiveClick(DialogFragment dialog, CustomSubActivityResult result, int requestCode, string code)

@@ -153,20 +153,20 @@ namespace GalleNix.Droid.Services
 
             try
             {
-		string tmpPath;
+		string folderPath;
                 // The first call for a folder name creates the folder and caches its path. Later
                 // calls only combine the cached path with the file name.
                 if (!folderDictionary.ContainsKey(folderName))
                 {
                     IFolder imagesFolder = await FileSystem.Current.LocalStorage.CreateFolderAsync(folderName, CreationCollisionOption.OpenIfExists);
-                    tmpPath = imagesFolder.Path;
-                    folderDictionary[folderName] = tmpPath;
+                    folderPath = imagesFolder.Path;
+                    folderDictionary[folderName] = folderPath;
                 }
                 else
                 {
-                    tmpPath = folderDictionary[folderName];
+                    folderPath = folderDictionary[folderName];
                 }
-                return System.IO.Path.Combine(tmpPath, fileName);
+                return System.IO.Path.Combine(folderPath, fileName);
             }
             catch
             {
@@ -184,8 +184,8 @@ namespace GalleNix.Droid.Services
             {
                 using (Stream smallStream = await _thumbnailCreator.GetThumbnail(stream, thumbSize))
                 {
-                    IFile cf = await CreateFileAsync(folderName, fileName);
-                    using (Stream outputStream = await cf.OpenAsync(FileAccess.ReadAndWrite))
+                    IFile thumbnailFile = await CreateFileAsync(folderName, fileName);
+                    using (Stream outputStream = await thumbnailFile.OpenAsync(FileAccess.ReadAndWrite))
                     {
                             await smallStream.CopyToAsync(outputStream);
                     }
@@ -213,9 +213,9 @@ namespace GalleNix.Droid.Services
                 using (var reader = new BinaryReader(smallStream))
                 {
                     byte[] contents = reader.ReadBytes(Convert.ToInt32(smallStream.Length));
-                    IFile cf = await CreateFileAsync(folderName, fileName, contents);
+                    IFile thumbnailFile = await CreateFileAsync(folderName, fileName, contents);
 
-                    using (Stream outputStream = await cf.OpenAsync(FileAccess.ReadAndWrite))
+                    using (Stream outputStream = await thumbnailFile.OpenAsync(FileAccess.ReadAndWrite))
                     {
                         _thumbnailCreator.ApplyExifOrientation(stream, outputStream);
                     }
