@@ -9,7 +9,6 @@ using GalaSoft.MvvmLight.Helpers;
 using System;
 using Android.Views;
 using System.Linq.Expressions;
-using LinqToObjects = System.Linq.Enumerable;
 using Android.Content.PM;
 using Common.ViewModel;
 namespace GalleNix.Droid
@@ -42,17 +41,17 @@ namespace GalleNix.Droid
                 this.Window.AddFlags(WindowManagerFlags.DrawsSystemBarBackgrounds);
 
             // Get our progress bar
-            var _progressBar = FindViewById<ProgressBar>(Resource.Id.clientListLoader);
+            var progressBar = FindViewById<ProgressBar>(Resource.Id.clientListLoader);
             // set progress bar to indeterminate
             progressBarBinding = this.SetBinding(() => this.Vm.WorkingOnIt).WhenSourceChanges(() =>
             {
-                _progressBar.Indeterminate = Vm.WorkingOnIt;
+                progressBar.Indeterminate = Vm.WorkingOnIt;
             });
             // Both bindings watch WorkingOnIt, so the spinner stays visible and animating only
             // while the view model reports work in progress.
             progressBarVisibilityBinding = this.SetBinding(() => this.Vm.WorkingOnIt).WhenSourceChanges(() =>
             {
-                _progressBar.Visibility = Vm.WorkingOnIt ? ViewStates.Visible : ViewStates.Gone;
+                progressBar.Visibility = Vm.WorkingOnIt ? ViewStates.Visible : ViewStates.Gone;
             });
             // Load
             await Vm.LoadAsync();

@@ -42,28 +42,28 @@ namespace GalleNix.Droid
 				// turn; a zero width means that side has no border.
 				var a = Resources.ObtainAttributes(attrs, Resource.Styleable.BorderFrameLayout);
 
-				var borderWidth = (int)a.GetDimension(0, 0);
+				var borderWidth = (int)a.GetDimension(Resource.Styleable.BorderFrameLayout_borderLeftWidth, 0);
 				if (borderWidth != 0)
 				{
-					var borderColor = a.GetColor(1, (int)Color.Black);
+					var borderColor = a.GetColor(Resource.Styleable.BorderFrameLayout_borderLeftColor, (int)Color.Black);
 					borderDrawable.setLeftBorder(borderWidth, borderColor);
 				}
-				borderWidth = (int)a.GetDimension(2, 0);
+				borderWidth = (int)a.GetDimension(Resource.Styleable.BorderFrameLayout_borderTopWidth, 0);
 				if (borderWidth != 0)
 				{
-					var borderColor = a.GetColor(3, (int)Color.Black);
+					var borderColor = a.GetColor(Resource.Styleable.BorderFrameLayout_borderTopColor, (int)Color.Black);
 					borderDrawable.setTopBorder(borderWidth, borderColor);
 				}
-				borderWidth = (int)a.GetDimension(4, 0);
+				borderWidth = (int)a.GetDimension(Resource.Styleable.BorderFrameLayout_borderRightWidth, 0);
 				if (borderWidth != 0)
 				{
-					var borderColor = a.GetColor(5, (int)Color.Black);
+					var borderColor = a.GetColor(Resource.Styleable.BorderFrameLayout_borderRightColor, (int)Color.Black);
 					borderDrawable.setRightBorder(borderWidth, borderColor);
 				}
-				borderWidth = (int)a.GetDimension(6, 0);
+				borderWidth = (int)a.GetDimension(Resource.Styleable.BorderFrameLayout_borderBottomWidth, 0);
 				if (borderWidth != 0)
 				{
-					var borderColor = a.GetColor(7, (int)Color.Black);
+					var borderColor = a.GetColor(Resource.Styleable.BorderFrameLayout_borderBottomColor, (int)Color.Black);
 					borderDrawable.setBottomBorder(borderWidth, borderColor);
 				}
 				a.Recycle();

@@ -39,7 +39,7 @@ namespace GalleNix.Droid
 				var height = View.MeasureSpec.GetSize(heightMeasureSpec);
 				// E.g. height 200 with a 300×150 drawable gives width 400, rounded up. A drawable
 				// with zero intrinsic height gives a non-finite ratio.
-				var width = (int)System.Math.Ceiling((float)height * (float)drawable.IntrinsicWidth / (float)drawable.IntrinsicHeight);
+				var width = (int)System.Math.Ceiling((float)height * drawable.IntrinsicWidth / drawable.IntrinsicHeight);
 				SetMeasuredDimension(width, height);
 			}
 			else

@@ -35,7 +35,7 @@ namespace GalleNix.Droid
 					int height = MeasureSpec.GetSize (heightMeasureSpec);
 					// Width follows the drawable's aspect ratio at the given height, rounded up; a
 					// 400x200 drawable at height 300 gives 600.
-					int width = (int) Math.Ceiling((float) height * (float) d.IntrinsicWidth / d.IntrinsicHeight);
+					int width = (int) Math.Ceiling((float) height * d.IntrinsicWidth / d.IntrinsicHeight);
 					SetMeasuredDimension(width, height);
 
 					// AtMost caps the layout at the computed width but still lets it measure

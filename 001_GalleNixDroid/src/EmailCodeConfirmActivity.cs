@@ -33,7 +33,7 @@ namespace GalleNix.Droid
         /// Counts failed confirmations in this activity instance only; it resets if the activity is
         /// recreated.
         /// </summary>
-        private int codeTrys = 0;
+        private int codeTries = 0;
 
         public LoginViewModel Vm => App.Locator.Login;
 
@@ -97,19 +97,19 @@ namespace GalleNix.Droid
             {
                 Vm.WorkingOnIt = true;
 
-                var respose = await _accountService.ConfirmRegistrationCodeAsyncV2(_accountService.SessionEmail, Vm.MyName, _codeField.Text);
+                var response = await _accountService.ConfirmRegistrationCodeAsyncV2(_accountService.SessionEmail, Vm.MyName, _codeField.Text);
 
-                if (respose.Success)
+                if (response.Success)
                 {
                     await _profileService.PrepareProfileAsync();
-                    var demo_profile = await _profileService.LoadMyProfileAsync();
+                    var profile = await _profileService.LoadMyProfileAsync();
                     Vm.WorkingOnIt = false;
 
                     // Clears intro screens so back does not return to them after login.
                     FinishAffinity();
 
                     // Profiles without a name go to name entry before the chat.
-                    if (demo_profile == null || string.IsNullOrWhiteSpace(demo_profile.Name))
+                    if (profile == null || string.IsNullOrWhiteSpace(profile.Name))
                     {
                         this.StartActivity(typeof(AddNameActivity));
                     }
@@ -120,8 +120,8 @@ namespace GalleNix.Droid
                 }
                 else
                 {
-                    codeTrys++;
-                    if (respose.Error == Common.CommunicationError.WrongVerificationCode)
+                    codeTries++;
+                    if (response.Error == Common.CommunicationError.WrongVerificationCode)
                     {
                         _codeField.Error = this._resources.GetString("SecurityCodeIncorrectText");
                     }
@@ -132,7 +132,7 @@ namespace GalleNix.Droid
 
                     // Exactly the fifth failure returns to email login with Error "1"; the
                     // equality means later counts never trigger again.
-                    if (codeTrys == 5)
+                    if (codeTries == 5)
                     {
                         FinishAffinity();
 

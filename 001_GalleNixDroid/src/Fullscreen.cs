@@ -90,8 +90,8 @@ namespace GalleNix.Droid
 			Vm.ChatItemsCollectionChanged += Vm_ChatItemsCollectionChanged;
 
 			// Network state	
-			ConnectivityManager check = (ConnectivityManager)GetSystemService(ConnectivityService);
-			var info = check.ActiveNetworkInfo;
+			ConnectivityManager connectivityManager = (ConnectivityManager)GetSystemService(ConnectivityService);
+			var info = connectivityManager.ActiveNetworkInfo;
 
 			// The chat service and hub start only when a network is connected; OnPause stops them
 			// no matter which way this check went.

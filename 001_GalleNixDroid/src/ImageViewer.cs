@@ -50,8 +50,8 @@ namespace GalleNix.Droid
             }
             else
             {
-                var filePath = new File(path);
-                Picasso.With(image.Context).Load(filePath).Fit().CenterInside().Placeholder(Resource.Drawable.ic_autorenew_black_24dp).Into(image);
+                var file = new File(path);
+                Picasso.With(image.Context).Load(file).Fit().CenterInside().Placeholder(Resource.Drawable.ic_autorenew_black_24dp).Into(image);
             }
             
         }

@@ -66,12 +66,12 @@ namespace GalleNix.Droid
 
 			// Only an Exactly spec overrides the summed size; AtMost and Unspecified keep the
 			// content size.
-			if ((int)widthMode != int.MinValue && widthMode != MeasureSpecMode.Unspecified && widthMode == MeasureSpecMode.Exactly)
+			if (widthMode != MeasureSpecMode.AtMost && widthMode != MeasureSpecMode.Unspecified && widthMode == MeasureSpecMode.Exactly)
 			{
 				width = widthSize;
 			}
 
-			if ((int)heightMode != int.MinValue && heightMode != MeasureSpecMode.Unspecified && heightMode == MeasureSpecMode.Exactly)
+			if (heightMode != MeasureSpecMode.AtMost && heightMode != MeasureSpecMode.Unspecified && heightMode == MeasureSpecMode.Exactly)
 			{
 				height = heightSize;
 			}

@@ -109,7 +109,7 @@ namespace GalleNix.Droid.Helpers
 
             var builder = new NotificationCompat.Builder(this)
                 .SetContentTitle(title)
-                .SetPriority(((int)NotificationPriority.Default))
+                .SetPriority((int)NotificationPriority.Default)
                 .SetShowWhen(true)
                 .SetSmallIcon(Android.Resource.Drawable.SymActionEmail)
                 .SetContentText(desc)
@@ -127,9 +127,9 @@ namespace GalleNix.Droid.Helpers
                 .SetBigContentTitle("ZENNEVO messages");
             foreach (var singleMessage in history)
                 inboxStyle.AddLine(singleMessage);
-            var str = history.Count > 1 ? "{0} new messages" : "{0} new message";
-            inboxStyle.SetSummaryText(string.Format(str, history.Count));
-            builder.SetTicker(string.Format(str, history.Count));
+            var summaryFormat = history.Count > 1 ? "{0} new messages" : "{0} new message";
+            inboxStyle.SetSummaryText(string.Format(summaryFormat, history.Count));
+            builder.SetTicker(string.Format(summaryFormat, history.Count));
             builder.SetNumber(history.Count);
 
             // The fixed id 1 makes each alert replace the previous one instead of stacking.

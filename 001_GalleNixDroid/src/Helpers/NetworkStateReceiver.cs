@@ -17,14 +17,14 @@ namespace GalleNix.Droid.Helpers
     public class NetworkStateReceiver : BroadcastReceiver
     {
         private readonly IChatService chatService;
-        private readonly ITokenStorage tokenTorage;
+        private readonly ITokenStorage tokenStorage;
         public NetworkStateReceiver()
         {
             // Runs before the SimpleIoc lookups below, so their registrations exist when the
             // system creates this receiver.
             App.Init();
             chatService = SimpleIoc.Default.GetInstance<IChatService>();
-            tokenTorage = SimpleIoc.Default.GetInstance<ITokenStorage>();
+            tokenStorage = SimpleIoc.Default.GetInstance<ITokenStorage>();
         }
         public override void OnReceive(Context context, Intent intent)
         {
@@ -33,7 +33,7 @@ namespace GalleNix.Droid.Helpers
             {
                 // Without a stored token there is nothing to authenticate with, so the chat stays
                 // disconnected even when the network is up.
-                if (tokenTorage.IsTokenPresent)
+                if (tokenStorage.IsTokenPresent)
                 {
                     chatService.StartService();
                     chatService.InitializeHubConnection();

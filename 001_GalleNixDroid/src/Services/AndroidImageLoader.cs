@@ -89,10 +89,10 @@ namespace GalleNix.Droid.Services
             {
                 // EXIF can only be read from a file path, so a stream that is not a FileStream
                 // keeps 0 degrees; read errors also leave it at 0.
-                FileStream imageStreamPath = streamfile as FileStream;
-                if (imageStreamPath != null)
+                FileStream sourceFileStream = streamfile as FileStream;
+                if (sourceFileStream != null)
                 {
-                    var ei = new Android.Media.ExifInterface(imageStreamPath.Name);
+                    var ei = new Android.Media.ExifInterface(sourceFileStream.Name);
                     var orientation = ei.GetAttributeInt(Android.Media.ExifInterface.TagOrientation, 0);
 
                     // EXIF orientation codes mapped to rotation in degrees: 3 is 180, 6 is 90, 8

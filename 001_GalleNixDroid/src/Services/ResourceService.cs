@@ -13,9 +13,9 @@ namespace GalleNix.Droid.Services
         /// </summary>
         public string GetString(string name)
         {
-		int code = Application.Context.Resources.GetIdentifier (name, "string", Application.Context.PackageName);
-                if (code != 0) {
-                    return Application.Context.GetString (code);
+		int id = Application.Context.Resources.GetIdentifier (name, "string", Application.Context.PackageName);
+                if (id != 0) {
+                    return Application.Context.GetString (id);
                 }
                 return name;
         }

@@ -168,11 +168,11 @@ namespace GalleNix.Services
                     _hubConnection.Headers["Authorization"] = String.Format("{0} {1}", token.token_type, token.access_token);
                 }
                 
-                LongPollingTransport transport2 = new LongPollingTransport(new NativeHttpClient())
+                LongPollingTransport transport = new LongPollingTransport(new NativeHttpClient())
                 {
                     ReconnectDelay = TimeSpan.FromSeconds(2)
                 };
-                await _hubConnection.Start(transport2);
+                await _hubConnection.Start(transport);
             }
             catch (HttpClientException ex)
             {
