@@ -177,7 +177,7 @@ namespace GalleNix.Droid
 							}
 							else
 							{
-								// Only InvalidEmail gets its own message; every other failure
+								// Only UserNotFound gets its own message; every other failure
 								// shows the generic credentials message.
 								if (response.Error == Common.CommunicationError.UserNotFound)
 									await Dialog.ShowError(_resources.GetString("CheckEmailOrRegister"),
